@@ -30,6 +30,37 @@ namespace ElleLix.Historian.OData.Extensions
         }
 
         /// <summary>
+        /// Processes the SQL columns.
+        /// </summary>
+        /// <param name="query">The query expression.</param>
+        /// <returns>The comma-separated names of the selected columns (the OData $select); empty for SELECT *.</returns>
+        public static string ProcessSQLColumns(QueryExpression query)
+        {
+            var builder = new StringBuilder();
+            foreach (var element in (query as QuerySpecification).SelectElements)
+            {
+                var column = element as Column;
+                if (column == null)
+                {
+                    continue;
+                }
+
+                if (column.Identifiers.Count == 0)
+                {
+                    return string.Empty;
+                }
+
+                if (builder.Length > 0)
+                {
+                    builder.Append(',');
+                }
+
+                builder.Append(column.Identifiers[column.Identifiers.Count - 1]);
+            }
+            return builder.ToString();
+        }
+
+        /// <summary>
         /// Invoked at the start of an explicit visit of a node.
         /// </summary>
         /// <param name="node">The node.</param>
