@@ -181,7 +181,7 @@ namespace ElleLix.Historian.OData
                     throw new Exception("Top Percentage Expression is not supported");
                 }
 
-                string toptext = toprow.Expression.GetNodeTokenText();
+                string toptext = SQLParser.GetNodeTokenText(toprow.Expression);
 
                 if ((toptext.Contains('(')) || (toptext.Contains(')')))
                 {
@@ -852,7 +852,7 @@ namespace ElleLix.Historian.OData
         /// <param name="opts">The opts.</param>
         /// <param name="predefinedInterval">The predefined interval.</param>
         /// <returns>Historian summary query object.</returns>
-        public static SummaryQueryParameter BuildSummaryQuery(HttpRequestMessage request, FilterQueryOption filter, ODataQueryOptions opts, string predefinedInterval)
+        public static SummaryQueryParameter BuildSummaryQuery(HttpRequestMessage request, FilterQueryOption filter, ODataQueryOptions opts, string predefinedInterval = null)
         {
             SummaryQueryParameter query = new SummaryQueryParameter()
             {
@@ -2471,7 +2471,7 @@ namespace ElleLix.Historian.OData
             string secondexpression;
             if (binaryexp.SecondExpression is Column || binaryexp.SecondExpression is Literal)
             {
-                secondexpression = binaryexp.SecondExpression.GetNodeTokenText();
+                secondexpression = SQLParser.GetNodeTokenText(binaryexp.SecondExpression);
             }
             else
             {
@@ -2486,7 +2486,7 @@ namespace ElleLix.Historian.OData
             string firstexpression;
             if (binaryexp.FirstExpression is Column || binaryexp.FirstExpression is Literal)
             {
-                firstexpression = binaryexp.FirstExpression.GetNodeTokenText();
+                firstexpression = SQLParser.GetNodeTokenText(binaryexp.FirstExpression);
             }
             else
             {
@@ -2501,7 +2501,7 @@ namespace ElleLix.Historian.OData
             string secondexpression;
             if (binaryexp.SecondExpression is Column || binaryexp.SecondExpression is Literal)
             {
-                secondexpression = binaryexp.SecondExpression.GetNodeTokenText();
+                secondexpression = SQLParser.GetNodeTokenText(binaryexp.SecondExpression);
             }
             else
             {
@@ -2516,7 +2516,7 @@ namespace ElleLix.Historian.OData
             string firstexpression;
             if (binaryexp.FirstExpression is Column || binaryexp.FirstExpression is Literal)
             {
-                firstexpression = binaryexp.FirstExpression.GetNodeTokenText();
+                firstexpression = SQLParser.GetNodeTokenText(binaryexp.FirstExpression);
             }
             else
             {

@@ -73,8 +73,8 @@ namespace ElleLix.Historian.OData.Helpers
         /// Updates Start/End time for query.
         /// </summary>
         /// <param name="queryParam">Query containing specific parameters for time and duration selection.</param>
-        /// <param name="isSummaryQuery"> Indicating calling of Summary </param>
-        public static void UpdateQueryDateTime(QueryTimeParameter queryParam, bool isSummaryQuery = false)
+        /// <param name="isSummary"> Indicating calling of Summary </param>
+        public static void UpdateQueryDateTime(QueryTimeParameter queryParam, bool isSummary = false)
         {
             if (queryParam == null)
             {
@@ -95,7 +95,7 @@ namespace ElleLix.Historian.OData.Helpers
             }
             else if (queryParam.EndTime != null)
             {
-                if (isSummaryQuery)
+                if (isSummary)
                 {
                     QueryTimeHelper.UpdateSummaryQueryStartTime(queryParam);
                 }

@@ -10,9 +10,7 @@ using ElleLix.Historian.Models;
 using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.OData.ModelValidators;
 using ElleLix.Historian.OData.V1.Entities;
-using ElleLix.Historian.OData.V1.Extensions;
 using ElleLix.Historian.Repositories;
-using ElleLix.Historian.Services;
 using ElleLix.Tracing;
 using Microsoft.Data.Edm;
 using Microsoft.Data.OData;
@@ -272,7 +270,7 @@ namespace ElleLix.Historian.OData.V1
         /// Other possible error status code returned are,
         /// 404 Not Found, 500 Internal Server Error
         /// </remarks>
-        [ValidateModel(validationType: "ElleLix.Historian.OData.ModelValidators.DataQueryParameterValidator")]
+        [ValidateModel("ElleLix.Historian.OData.ModelValidators.DataQueryParameterValidator")]
         public async Task<IEnumerable<AnalogSummary>> Post([FromBody]DataQueryParameter dataQueryParameter)
         {
             CancellationTokenSource tokenSource = new CancellationTokenSource();

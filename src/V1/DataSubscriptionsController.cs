@@ -1,6 +1,5 @@
 #region using..
 using ElleLix.Historian.Models.DataSubscriptionManagement;
-using ElleLix.Historian.OData.Authorization;
 using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.OData.V1.Entities;
 using ElleLix.Historian.Repositories;

@@ -1,5 +1,4 @@
 using ElleLix.Historian.Management;
-using ElleLix.Historian.Models.TenantManagement;
 using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.OData.ModelValidators;
 using ElleLix.Historian.OData.V1.Entities;

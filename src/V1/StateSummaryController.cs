@@ -17,7 +17,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Web.Http.OData.Query;
 using System.Web.Http.OData.Builder;
 using System.Web.Http.OData.Extensions;
-using ElleLix.Historian.Services;
 using StateSummary = ElleLix.Historian.OData.V1.Entities.StateSummary;
 using ProcessValue = ElleLix.Historian.OData.V1.Entities.ProcessValue;
 using Summary = ElleLix.Historian.OData.V1.Entities.Summary;

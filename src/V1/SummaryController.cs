@@ -1,11 +1,8 @@
 using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.OData.ModelValidators;
 using ElleLix.Historian.OData.V1.Entities;
-using ElleLix.Historian.OData.V1.Entities.OData;
 using ElleLix.Historian.Repositories;
-using ElleLix.Historian.Services;
 using ElleLix.Tracing;
-using ElleLix.Utility.ObjectCreationUtility;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,6 +1,5 @@
 using ElleLix.Historian.OData.Helpers;
 using ElleLix.Historian.OData.V1.Entities;
-using ElleLix.Historian.OData.V1.Entities.OData;
 using ElleLix.Historian.Repositories;
 using System;
 using System.Collections.Generic;

@@ -9,9 +9,6 @@ using System.Web.Http.OData.Builder;
 using System.Web.Http.OData.Query;
 using ElleLix.Historian.OData.V1.Entities;
 using ElleLix.Historian.OData.Helpers;
-using ElleLix.Historian.OData.V1.Parameters;
-using ElleLix.Historian.OData.Queries;
-using ElleLix.Historian.OData.Providers;
 using ElleLix.Historian.Repositories;
 using System.Web.Http.Results;
 
