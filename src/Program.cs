@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
+using ElleLix.Historian.Repositories;
 using ElleLix.Historian.Stubs;
 using ElleLix.Tracing;
 
@@ -25,6 +26,7 @@ namespace ElleLix.Historian.OData
         {
             string address = ConfigurationManager.AppSettings["ListenAddress"] ?? "http://127.0.0.1:8080/";
 
+            UseServers(HistorianData.Load(ResolvePath(ConfigurationManager.AppSettings["DataFile"] ?? "data/historian.json")));
             var config = new HttpConfiguration();
             WebApiConfig.Register(config);
             config.MessageHandlers.Insert(0, new SignInHandler(ResolvePath(ConfigurationManager.AppSettings["UsersFile"] ?? "data/users.json"), ODataControllerBase.IsOnPremise));
@@ -44,6 +46,29 @@ namespace ElleLix.Historian.OData
                     Task.Run(() => ServeAsync(invoker, context));
                 }
             }
+        }
+
+        /// <summary>
+        /// Hands the stand-ins of the historian's servers, over the data, to the controllers.
+        /// </summary>
+        /// <param name="data">The data of the servers.</param>
+        public static void UseServers(HistorianData data)
+        {
+            var storage = new HistorianStorage(data);
+            var tenantTable = new TenantTable(data);
+            ODataControllerBase.DefaultRepositoryFactory = new RepositoryFactory(
+                storage,
+                storage,
+                storage,
+                storage,
+                new TagSearchService(data),
+                new TagStore(data),
+                new TagGroupStore(data),
+                new DataSourceStore(data),
+                tenantTable,
+                new DataSubscriptionStore(data),
+                new RuntimeDatabase(data));
+            ODataControllerBase.DefaultTenantManagementRequestNotification = new TenantManagementService(tenantTable);
         }
 
         /// <summary>

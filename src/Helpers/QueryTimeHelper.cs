@@ -287,7 +287,7 @@ namespace ElleLix.Historian.OData.Helpers
                 }
                 else
                 {
-                    queryParam.StartTime = queryParam.EndTime.Value.DateTime.StartOfDay();
+                    queryParam.StartTime = queryParam.EndTime.Value.AddDays(-1);
                 }
             }
             else

@@ -417,8 +417,8 @@ namespace ElleLix.Historian.OData.V1
                     return new List<ProcessValue>();
                 }
                 var result = await repository.GetValues(tokenSource.Token, query, parsedSkipToken);
-                Request.Properties.Add("LicenseViolation",
-                        result.LicenseViolation);
+                Request.Properties["LicenseViolation"] =
+                        result.LicenseViolation;
                 if (!string.IsNullOrEmpty(result.SkipToken))
                 {
                     if (skipTokenId == null)

@@ -467,7 +467,7 @@ namespace ElleLix.Historian.OData.V1
 
                 var queryResults = await processValueRepository.GetValues(tokenSource.Token, query, parsedSkipToken);
 
-                Request.Properties.Add("LicenseViolation", queryResults.LicenseViolation);
+                Request.Properties["LicenseViolation"] = queryResults.LicenseViolation;
                 if (!string.IsNullOrEmpty(queryResults.SkipToken))
                 {
                     if (skipToken == null)
@@ -609,7 +609,7 @@ namespace ElleLix.Historian.OData.V1
 
             foreach (StateSummary stateSummary in result)
             {
-                if (expand.Contains("Raw"))
+                if (expand.Contains("Raw") && !dictRaw.ContainsKey(stateSummary.FQN))
                 {
                     dictRaw.Add(stateSummary.FQN, await GetRaw(stateSummary.FQN, options));
                 }

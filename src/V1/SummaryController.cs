@@ -412,7 +412,7 @@ namespace ElleLix.Historian.OData.V1
 
             foreach(Summary s in result)
             {
-                if(expand.Contains("Raw"))
+                if(expand.Contains("Raw") && !dictRaw.ContainsKey(s.FQN))
                 {
                     dictRaw.Add(s.FQN, await GetRaw(s.FQN, options));
                 }

@@ -407,7 +407,7 @@ namespace ElleLix.Historian.OData.V1
                 if (!IsOnPremise && result != null && result.Count() > 0)
                 {
                     //setting the last record id as the next token for shell to call
-                    Request.Properties.Add("SkipToken", result.LastOrDefault().FQN);
+                    Request.Properties["SkipToken"] = result.LastOrDefault().FQN;
                 }
             }
 
