@@ -158,8 +158,8 @@ namespace System.Web.Http.OData.Routing
                 }
                 else if (segments.Count == 3 && segments[1] == "$links")
                 {
-                    // Set(key)/$links/Nav: CreateLink (DeleteLink for DELETE).
-                    values["action"] = method == HttpMethod.Delete ? "DeleteLink" : "CreateLink";
+                    // Set(key)/$links/Nav: CreateLink.
+                    values["action"] = "CreateLink";
                     values["navigationProperty"] = segments[2];
                 }
                 else if (segments.Count == 2)
