@@ -13,6 +13,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
+using ElleLix.Historian.Repositories;
 using Newtonsoft.Json;
 
 namespace ElleLix.Historian.Stubs
@@ -37,11 +38,6 @@ namespace ElleLix.Historian.Stubs
     /// </summary>
     public class SignInHandler : DelegatingHandler
     {
-        /// <summary>
-        /// Type of the claim that names the user's tenant.
-        /// </summary>
-        public const string TenantIdClaimType = "TenantId";
-
         private readonly IList<SignInUser> users;
 
         private readonly bool onPremise;
@@ -105,7 +101,7 @@ namespace ElleLix.Historian.Stubs
             }
 
             var identity = new ClaimsIdentity(
-                new[] { new Claim(ClaimTypes.Name, user.UserName), new Claim(TenantIdClaimType, user.TenantId) },
+                new[] { new Claim(ClaimTypes.Name, user.UserName), new Claim(RepositoryFactory.TenantIdClaimType, user.TenantId) },
                 "Basic");
             return new ClaimsPrincipal(identity);
         }
