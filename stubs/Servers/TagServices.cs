@@ -22,7 +22,7 @@ namespace ElleLix.Historian.Stubs
         /// <summary>
         /// The fields of a tag that a search matches.
         /// </summary>
-        private static readonly string[] SearchedFields = { "FQN", "TagName", "Description", "Source" };
+        private static readonly PropertyInfo[] SearchedFields = new[] { "FQN", "TagName", "Description", "Source" }.Select(Field).ToArray();
 
         /// <summary>
         /// The fields of a tag whose values can be suggested.
@@ -55,7 +55,7 @@ namespace ElleLix.Historian.Stubs
             }
 
             var ranked = tags
-                .Select(tag => new { Tag = tag, Ranking = SearchedFields.Max(field => Rank((string)Field(field).GetValue(tag), query.Query)) })
+                .Select(tag => new { Tag = tag, Ranking = SearchedFields.Max(field => Rank((string)field.GetValue(tag), query.Query)) })
                 .Where(match => match.Ranking > 0)
                 .OrderByDescending(match => match.Ranking)
                 .ThenBy(match => match.Tag.FQN, StringComparer.Ordinal)
