@@ -26,10 +26,17 @@ namespace ElleLix.Historian.OData
 
             if (response.IsSuccessStatusCode)
             {
-                string content = await response.Content.ReadAsStringAsync();
-                var filteredContent = new StringContent(MessageFilterHelper.FilterSummaries(request, ref content));
-                filteredContent.Headers.ContentType = response.Content.Headers.ContentType;
-                response.Content = filteredContent;
+                string original = await response.Content.ReadAsStringAsync();
+                string content = original;
+                string filtered = MessageFilterHelper.FilterSummaries(request, ref content);
+
+                // FilterSummaries hands back the very same string for a response it does not filter.
+                if (!ReferenceEquals(filtered, original))
+                {
+                    var filteredContent = new StringContent(filtered);
+                    filteredContent.Headers.ContentType = response.Content.Headers.ContentType;
+                    response.Content = filteredContent;
+                }
             }
 
             MessageFilterHelper.AddTagCustomHeader(request, response);
