@@ -187,7 +187,8 @@ namespace ElleLix.Historian.OData
                 token.Remove();
             }
 
-            return objectSummaries.ToString();
+            content = objectSummaries.ToString();
+            return content;
         }
 
         /// <summary>

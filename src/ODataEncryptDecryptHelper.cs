@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -19,9 +20,9 @@ namespace ElleLix.Historian.OData
         private const string InitVector = "IV_PLACEHOLDER16";
 
         /// <summary>
-        /// seed value for encoding and decoding text 
+        /// seed value for encoding and decoding text, from the setting SkipTokenSecurityKey
         /// </summary>
-        private const string SecurityKey = "SECURITY_KEY_PLACEHOLDER";
+        private static readonly string SecurityKey = ConfigurationManager.AppSettings["SkipTokenSecurityKey"];
 
         /// <summary>
         /// This method encrypts an input text and returns an encrypted text

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -65,8 +66,14 @@ namespace ElleLix.Historian.OData
 
                 default:
                     {
+                        MediaTypeWithQualityHeaderValue mediaType;
+                        if (!MediaTypeWithQualityHeaderValue.TryParse(format, out mediaType))
+                        {
+                            return Task.FromResult(request.CreateErrorResponse(HttpStatusCode.BadRequest, "Invalid $format '" + format + "'"));
+                        }
+
                         request.Headers.Accept.Clear();
-                        request.Headers.Accept.Add(MediaTypeWithQualityHeaderValue.Parse(format));
+                        request.Headers.Accept.Add(mediaType);
                         break;
                     }
             }

@@ -114,7 +114,7 @@ namespace ElleLix.Historian.OData
                     listenerResponse.StatusCode = (int)response.StatusCode;
                     foreach (var header in response.Headers.Where(h => h.Key != "Transfer-Encoding"))
                     {
-                        listenerResponse.Headers.Add(header.Key, string.Join(", ", header.Value));
+                        listenerResponse.AddHeader(header.Key, string.Join(", ", header.Value));
                     }
 
                     if (response.Content != null)
@@ -122,7 +122,7 @@ namespace ElleLix.Historian.OData
                         byte[] body = await response.Content.ReadAsByteArrayAsync();
                         foreach (var header in response.Content.Headers.Where(h => h.Key != "Content-Length"))
                         {
-                            listenerResponse.Headers.Add(header.Key, string.Join(", ", header.Value));
+                            listenerResponse.AddHeader(header.Key, string.Join(", ", header.Value));
                         }
 
                         listenerResponse.ContentLength64 = body.Length;

@@ -291,7 +291,7 @@ namespace ElleLix.Historian.OData
             foreach (string queryKey in queryParms.AllKeys)
             {
                 // Make Keys case insensitive
-                string key = queryKey.ToUpperInvariant();
+                string key = queryKey?.ToUpperInvariant();
 
                 // Check for SQL; if SQL present, parse out predicate and construct OData filter expression
                 if (key == "SQL")
@@ -432,7 +432,7 @@ namespace ElleLix.Historian.OData
                             }
                         case BinaryOperatorKind.Equal: // eq
                             {
-                                string propertyName = GetPropertyName(b.Left).ToUpperInvariant();
+                                string propertyName = GetPropertyName(b.Left)?.ToUpperInvariant();
                                 switch (propertyName)
                                 {
                                     case "FQN":
@@ -454,7 +454,7 @@ namespace ElleLix.Historian.OData
                         case BinaryOperatorKind.GreaterThanOrEqual: // ge
                             {
                                 // Filter only by DateTime
-                                if (GetPropertyName(b.Left).Equals("DATETIME", StringComparison.CurrentCultureIgnoreCase))
+                                if (string.Equals(GetPropertyName(b.Left), "DATETIME", StringComparison.CurrentCultureIgnoreCase))
                                 {
                                     QueryTimeHelper.UpdateStartDateTime(query, GetNodeValue<DateTimeOffset>(b.Right));
                                 }
@@ -465,7 +465,7 @@ namespace ElleLix.Historian.OData
                         case BinaryOperatorKind.LessThanOrEqual: // le
                             {
                                 // Filter only by DateTime
-                                if (GetPropertyName(b.Left).Equals("DATETIME", StringComparison.CurrentCultureIgnoreCase))
+                                if (string.Equals(GetPropertyName(b.Left), "DATETIME", StringComparison.CurrentCultureIgnoreCase))
                                 {
                                     QueryTimeHelper.UpdateEndDateTime(query, GetNodeValue<DateTimeOffset>(b.Right));
                                 }
@@ -499,7 +499,7 @@ namespace ElleLix.Historian.OData
             // Make the Keys case insensitive
             foreach (string queryKey in queryParams.AllKeys)
             {
-                string key = queryKey.ToUpperInvariant();
+                string key = queryKey?.ToUpperInvariant();
 
                 switch (key)
                 {
@@ -680,7 +680,7 @@ namespace ElleLix.Historian.OData
         /// <returns>String after removing invalid boolean operators.</returns>
         public static string TrimPredicates(string filterstring, string predicate, string[] predicates)
         {
-            string[] parts = Regex.Split(filterstring, predicate, RegexOptions.IgnoreCase);
+            string[] parts = Regex.Split(filterstring, @"\b" + predicate + @"\b", RegexOptions.IgnoreCase);
             StringBuilder newqueryString;
             newqueryString = new StringBuilder();
 
@@ -865,7 +865,7 @@ namespace ElleLix.Historian.OData
 
             foreach (string queryKey in queryParams.AllKeys)
             {
-                string key = queryKey.ToUpperInvariant();
+                string key = queryKey?.ToUpperInvariant();
 
                 switch (key)
                 {
@@ -963,7 +963,7 @@ namespace ElleLix.Historian.OData
                             }
                         case BinaryOperatorKind.Equal: // eq
                             {
-                                var propertyName = GetPropertyName(b.Left).ToUpperInvariant();
+                                var propertyName = GetPropertyName(b.Left)?.ToUpperInvariant();
                                 switch (propertyName)
                                 {
                                     case "FQN":
@@ -988,7 +988,7 @@ namespace ElleLix.Historian.OData
                         case BinaryOperatorKind.GreaterThan: // gt
                         case BinaryOperatorKind.GreaterThanOrEqual: // ge
                             {
-                                switch (GetPropertyName(b.Left).ToUpperInvariant())
+                                switch (GetPropertyName(b.Left)?.ToUpperInvariant())
                                 {
                                     case "STARTDATETIME":
                                         QueryTimeHelper.UpdateStartDateTime(query, GetNodeValue<DateTimeOffset>(b.Right));
@@ -1002,7 +1002,7 @@ namespace ElleLix.Historian.OData
                         case BinaryOperatorKind.LessThan: // lt
                         case BinaryOperatorKind.LessThanOrEqual: // le
                             {
-                                switch (GetPropertyName(b.Left).ToUpperInvariant())
+                                switch (GetPropertyName(b.Left)?.ToUpperInvariant())
                                 {
                                     case "STARTDATETIME":
                                         QueryTimeHelper.UpdateStartDateTime(query, GetNodeValue<DateTimeOffset>(b.Right));
@@ -1145,7 +1145,7 @@ namespace ElleLix.Historian.OData
             foreach (string queryKey in queryParms.AllKeys)
             {
                 // Make Keys case insensitive
-                string key = queryKey.ToUpperInvariant();
+                string key = queryKey?.ToUpperInvariant();
 
                 // Check for SQL; if SQL present, parse out predicate and construct OData filter expression
                 if (key == "SQL")
@@ -1760,14 +1760,14 @@ namespace ElleLix.Historian.OData
         #region private methods
         private static string AddFilters(BinaryOperatorKind logicalOperator, Dictionary<uint, List<ProcessFilterClause>> filters, BinaryOperatorNode binaryNode, string property)
         {
-            if (property.Length == 0)
+            if (string.IsNullOrEmpty(property))
             {
                 property = GetNodeValue<string>(binaryNode.Left);
             }
 
             var compareValue = GetNodeValue<object>(binaryNode.Right);
 
-            if (property.Length > 0)
+            if (!string.IsNullOrEmpty(property))
             {
                 var filter = new ProcessFilterClause()
                 {
@@ -2148,7 +2148,7 @@ namespace ElleLix.Historian.OData
 
                         case BinaryOperatorKind.Equal: // eq
                             {
-                                string propName = GetPropertyName(b.Left).ToUpperInvariant();
+                                string propName = GetPropertyName(b.Left)?.ToUpperInvariant();
                                 switch (propName)
                                 {
                                     case "FQN":
@@ -2170,7 +2170,7 @@ namespace ElleLix.Historian.OData
                         case BinaryOperatorKind.GreaterThanOrEqual: // ge
                             {
                                 // Filter only by DateTime
-                                if (GetPropertyName(b.Left).Equals("DATETIME", StringComparison.CurrentCultureIgnoreCase))
+                                if (string.Equals(GetPropertyName(b.Left), "DATETIME", StringComparison.CurrentCultureIgnoreCase))
                                 {
                                     QueryTimeHelper.UpdateStartDateTime(query, GetNodeValue<DateTimeOffset>(b.Right));
                                 }
@@ -2181,7 +2181,7 @@ namespace ElleLix.Historian.OData
                         case BinaryOperatorKind.LessThanOrEqual: // le
                             {
                                 // Filter only by DateTime
-                                if (GetPropertyName(b.Left).Equals("DATETIME", StringComparison.CurrentCultureIgnoreCase))
+                                if (string.Equals(GetPropertyName(b.Left), "DATETIME", StringComparison.CurrentCultureIgnoreCase))
                                 {
                                     QueryTimeHelper.UpdateEndDateTime(query, GetNodeValue<DateTimeOffset>(b.Right));
                                 }
@@ -2204,6 +2204,7 @@ namespace ElleLix.Historian.OData
             if (queryOptions.OrderBy != null)
             {
                 bool ascending = false;
+                OrderByDirection direction = OrderByDirection.Ascending;
                 foreach (OrderByNode orderByNode in queryOptions.OrderBy.OrderByNodes)
                 {
                     var orderByPropertyNode = orderByNode as OrderByPropertyNode;
@@ -2215,6 +2216,7 @@ namespace ElleLix.Historian.OData
                         }
 
                         ascending = true;
+                        direction = orderByNode.Direction;
 
                         break;
                     }
@@ -2224,11 +2226,11 @@ namespace ElleLix.Historian.OData
 
                 if (ascending)
                 {
-                    if (queryOptions.OrderBy.OrderByClause.Direction == OrderByDirection.Ascending)
+                    if (direction == OrderByDirection.Ascending)
                     {
                         queryArgs.ProcessValueOrder = HistorianPVOrder.Ascending;
                     }
-                    else if (queryOptions.OrderBy.OrderByClause.Direction == OrderByDirection.Descending)
+                    else if (direction == OrderByDirection.Descending)
                     {
                         queryArgs.ProcessValueOrder = HistorianPVOrder.Descending;
                     }
@@ -2469,7 +2471,7 @@ namespace ElleLix.Historian.OData
         private static string GetSecondExpression(BinaryExpression binaryexp, ref HistorianQueryParameter query)
         {
             string secondexpression;
-            if (binaryexp.SecondExpression is Column || binaryexp.SecondExpression is Literal)
+            if (!(binaryexp.SecondExpression is BinaryExpression))
             {
                 secondexpression = SQLParser.GetNodeTokenText(binaryexp.SecondExpression);
             }
@@ -2484,7 +2486,7 @@ namespace ElleLix.Historian.OData
         private static string GetFirstExpression(BinaryExpression binaryexp, ref HistorianQueryParameter query)
         {
             string firstexpression;
-            if (binaryexp.FirstExpression is Column || binaryexp.FirstExpression is Literal)
+            if (!(binaryexp.FirstExpression is BinaryExpression))
             {
                 firstexpression = SQLParser.GetNodeTokenText(binaryexp.FirstExpression);
             }
@@ -2499,7 +2501,7 @@ namespace ElleLix.Historian.OData
         private static string GetSecondExpressionV2(BinaryExpression binaryexp, ref HistorianQueryParameter query)
         {
             string secondexpression;
-            if (binaryexp.SecondExpression is Column || binaryexp.SecondExpression is Literal)
+            if (!(binaryexp.SecondExpression is BinaryExpression))
             {
                 secondexpression = SQLParser.GetNodeTokenText(binaryexp.SecondExpression);
             }
@@ -2514,7 +2516,7 @@ namespace ElleLix.Historian.OData
         private static string GetFirstExpressionV2(BinaryExpression binaryexp, ref HistorianQueryParameter query)
         {
             string firstexpression;
-            if (binaryexp.FirstExpression is Column || binaryexp.FirstExpression is Literal)
+            if (!(binaryexp.FirstExpression is BinaryExpression))
             {
                 firstexpression = SQLParser.GetNodeTokenText(binaryexp.FirstExpression);
             }

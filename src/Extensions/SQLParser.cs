@@ -1,4 +1,5 @@
 using Microsoft.Data.Schema.ScriptDom.Sql;
+using System;
 using System.Text;
 
 namespace ElleLix.Historian.OData.Extensions
@@ -36,8 +37,14 @@ namespace ElleLix.Historian.OData.Extensions
         /// <returns>The comma-separated names of the selected columns (the OData $select); empty for SELECT *.</returns>
         public static string ProcessSQLColumns(QueryExpression query)
         {
+            var specification = query as QuerySpecification;
+            if (specification == null)
+            {
+                throw new NotSupportedException("Only a single SELECT statement is supported");
+            }
+
             var builder = new StringBuilder();
-            foreach (var element in (query as QuerySpecification).SelectElements)
+            foreach (var element in specification.SelectElements)
             {
                 var column = element as Column;
                 if (column == null)

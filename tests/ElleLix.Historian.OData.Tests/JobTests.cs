@@ -55,6 +55,7 @@ namespace ElleLix.Historian.OData.Tests
                 Assert.Equal(5000, (int)next["value"].Single()["Value"]);
                 Assert.Null(next["odata.nextLink"]);
                 Assert.Equal(HttpStatusCode.NoContent, server.Get("ProcessValues").StatusCode);
+                Assert.Equal(HttpStatusCode.OK, server.Get("ProcessValues?$filter='A' eq FQN" + Range).StatusCode);
             }
         }
 
@@ -64,9 +65,14 @@ namespace ElleLix.Historian.OData.Tests
             using (var server = new TestServer())
             {
                 var values = server.GetJson("ProcessValues?SQL=SELECT FQN, Value FROM History WHERE FQN = 'A' AND DateTime > '2020-03-28T01:30:00'");
+                var negative = server.GetJson("ProcessValues?SQL=SELECT FQN, Value FROM History WHERE FQN = 'A' AND Value > -1 AND DateTime > '2020-03-28T01:30:00'");
+                var union = server.Get("ProcessValues?SQL=SELECT FQN FROM History WHERE FQN = 'A' UNION SELECT FQN FROM History WHERE FQN = 'B'");
 
                 Assert.Equal(new[] { 6.0, 7, 8 }, values["value"].Select(v => (double)v["Value"]));
                 Assert.Equal(new[] { "FQN", "Value" }, ((JObject)values["value"][0]).Properties().Select(p => p.Name));
+                Assert.Equal(3, negative["value"].Count());
+                Assert.Contains("Only a single SELECT statement is supported", server.Read(union));
+                Assert.Equal(HttpStatusCode.OK, server.Get("ProcessValues?SQL=SELECT FQN FROM History WHERE 'A' = FQN").StatusCode);
             }
         }
 

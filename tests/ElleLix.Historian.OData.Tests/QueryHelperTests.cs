@@ -178,6 +178,12 @@ namespace ElleLix.Historian.OData.Tests
         }
 
         [Fact]
+        public void TrimPredicatesSplitsAtWholeOperatorsOnly()
+        {
+            Assert.StartsWith("FQN eq 'Sandbox'", QueryHelper.TrimPredicates("FQN eq 'Sandbox' and Value gt 1", "and", new[] { "and", "or" }));
+        }
+
+        [Fact]
         public void SkipTokensRoundTripTheirQuery()
         {
             var values = new HistorianQueryParameter { RetrievalMode = "Cyclic", Resolution = 1000, FullyQualifiedTagNames = new[] { "A" } };

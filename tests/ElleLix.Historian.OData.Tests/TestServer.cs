@@ -19,6 +19,19 @@ using Xunit;
 namespace ElleLix.Historian.OData.Tests
 {
     /// <summary>
+    /// Reads the settings that the program keeps in static fields before a test runs: under Mono, System.Web's
+    /// first query-string parse in the tests' application domain leaves ConfigurationManager.AppSettings empty.
+    /// </summary>
+    internal static class Settings
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Read()
+        {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ODataEncryptDecryptHelper).TypeHandle);
+        }
+    }
+
+    /// <summary>
     /// The program's own configuration served in memory, with a signed-in principal on each request.
     /// </summary>
     internal sealed class TestServer : IDisposable
@@ -130,5 +143,16 @@ namespace ElleLix.Historian.OData.Tests
                 return base.SendAsync(request, cancellationToken);
             }
         }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>
+    /// Marks a module initializer (C# 9), which net48 does not declare itself.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }

@@ -148,6 +148,11 @@ namespace ElleLix.Historian.Tasks.DataSubscription
                 return new DeleteDataSubscriptionResult { Status = DeleteDataSubscriptionStatus.Failed, Message = "No data subscription store" };
             }
 
+            if (this.Tenant == null)
+            {
+                return new DeleteDataSubscriptionResult { Status = DeleteDataSubscriptionStatus.Failed, Message = "Invalid Tenant Id" };
+            }
+
             string tenantId = this.Tenant.TenantId.ToString();
             if (await this.repository.GetDataSubscriptionByIdAsync(tenantId, this.dataSubscriptionId, CancellationToken.None) == null)
             {
