@@ -101,7 +101,7 @@ namespace ElleLix.Historian.OData.V1
                 {
                     foreach (var group in query)
                     {
-                        dictTags.Add(key: group.GroupName, value: await FetchTags(group.GroupName, opts));
+                        dictTags.Add(key: group.GroupName, value: await FetchTags(group.GroupName));
                     }                    
                 }
 
@@ -109,7 +109,7 @@ namespace ElleLix.Historian.OData.V1
                 {
                     foreach (var group in query)
                     {
-                        dictGroups.Add(key: group.GroupName, value: await FetchGroups(group.GroupName, opts));
+                        dictGroups.Add(key: group.GroupName, value: await FetchGroups(group.GroupName));
                     }
                 }
 
@@ -201,6 +201,11 @@ namespace ElleLix.Historian.OData.V1
                 string url2 = GetBaseUrl() + "/Historian/v1/Groups('{0}')";
                 if (navigationProperty == "Tags")
                 {
+                    if (!IsUserAuthorized())
+                    {
+                        throw new HttpResponseException(HttpStatusCode.Unauthorized);
+                    }
+
                     return (await FetchTags(key)).Select(tg => String.Format(url, tg.FQN));                    
                 }
                 else
@@ -324,7 +329,7 @@ namespace ElleLix.Historian.OData.V1
                 {
                     groups = repository.GetAll(key, (skip + skipToken).ToString())
                         .Select(TagGroup.FromModel)
-                        .Take(top).ToArray();
+                        .Take(top == 0 ? int.MaxValue : top).ToArray();
                 }
                 else
                 {
