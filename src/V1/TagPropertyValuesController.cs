@@ -191,18 +191,18 @@ namespace ElleLix.Historian.OData.V1
 
         public async Task<IHttpActionResult> GetValue([FromODataUri] string key)
         {
-            var tagGroupRepository = await RepositoryFactory.GetTagGroupRepositoryAsync(User);
+            var tagGroupRepository = await RepositoryFactory.GetDataSourceRepositoryAsync(User);
             if (tagGroupRepository == null)
                 throw new HttpResponseException(HttpStatusCode.BadRequest);
 
-            var tagGroup = await tagGroupRepository.GetTagGroupByIdAsync(key);
+            var tagGroup = await tagGroupRepository.GetDataSourceByNameAsync(key);
             if (tagGroup == null)
             {
                 return NotFound();
             }
             else
             {
-                return Ok(tagGroup.GroupName);
+                return Ok(tagGroup.DataSourceName);
             }
         }
 

@@ -216,6 +216,7 @@ namespace ElleLix.Historian.OData.Tests
                 Assert.Equal("Utilities", (string)source["Value"]);
                 Assert.Equal(new[] { "A", "B" }, tags["value"].Select(v => (string)v["FQN"]));
                 Assert.Equal("Reactor", (string)name["value"]);
+                Assert.Equal(HttpStatusCode.NotFound, server.Get("TagPropertyValues('Cooling')/Value").StatusCode);
             }
         }
 
