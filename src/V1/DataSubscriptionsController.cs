@@ -52,7 +52,7 @@ namespace ElleLix.Historian.OData.V1
 				var tenant = await GetTenantAsync(this.User);
 				if (tenant == null)
 				{
-					ResponseMessage(new HttpResponseMessage(HttpStatusCode.BadRequest));
+					throw new HttpResponseException(HttpStatusCode.BadRequest);
 					return new DataSubscription[] { };
 				}
 

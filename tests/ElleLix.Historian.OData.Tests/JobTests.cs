@@ -250,6 +250,8 @@ namespace ElleLix.Historian.OData.Tests
                 Assert.Equal("Hourly", (string)server.GetJson("DataSubscriptions('" + id + "')")["DataSubscriptionName"]);
                 Assert.Equal(HttpStatusCode.OK, server.Send(HttpMethod.Delete, "DataSubscriptions('" + id + "')").StatusCode);
                 Assert.Empty(server.GetJson("DataSubscriptions")["value"]);
+                server.Principal = new GenericPrincipal(new GenericIdentity("guest", "Basic"), null);
+                Assert.Equal(HttpStatusCode.BadRequest, server.Get("DataSubscriptions").StatusCode);
             }
         }
 
