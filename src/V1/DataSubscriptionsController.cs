@@ -65,7 +65,7 @@ namespace ElleLix.Historian.OData.V1
 					return new DataSubscription[] { };
 				}
 
-				var cancellationTokenSource = new CancellationTokenSource();
+				using var cancellationTokenSource = new CancellationTokenSource();
 				cancellationTokenSource.CancelAfter(30000);
 
 				var queryParameter = new DataSubscriptionQueryParameter()
@@ -93,13 +93,18 @@ namespace ElleLix.Historian.OData.V1
 			try
 			{
 				var tenant = await GetTenantAsync(this.User);
+				if (tenant == null)
+				{
+					return Unauthorized();
+				}
+
 				var repository = await this.RepositoryFactory.GetDataSubscriptionRepositoryAsync();
 				if (null == repository)
 				{
 					return NotFound();
 				}
 
-				var cancellationTokenSource = new CancellationTokenSource();
+				using var cancellationTokenSource = new CancellationTokenSource();
 				cancellationTokenSource.CancelAfter(30000);
 
 				var dataSubscription = await repository.GetDataSubscriptionByIdAsync(tenant.TenantId.ToString(), key,
