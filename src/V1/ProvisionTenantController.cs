@@ -98,7 +98,14 @@ namespace ElleLix.Historian.OData.V1
 
             try
             {
-                var task = TaskFactory.GetProvisionTenantTask(new Models.Tenant() { TenantId = Guid.Parse(key) });
+                Guid tenantId;
+
+                if (!Guid.TryParse(key, out tenantId))
+                {
+                    return BadRequest("Invalid tenant id");
+                }
+
+                var task = TaskFactory.GetProvisionTenantTask(new Models.Tenant() { TenantId = tenantId });
                 status = await task.GetTenantStatus();
                 ElleLixEventSource.Log.Info(string.Format("Provisioning status of TenantId: {0} is {1}", key, status.Status));
             }
