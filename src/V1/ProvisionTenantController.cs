@@ -167,6 +167,10 @@ namespace ElleLix.Historian.OData.V1
                         return InternalServerError(new Exception("Error in deleting tenant, tenantId: " + key));
                     }
                 }
+                else
+                {
+                    return InternalServerError(new Exception("Error in deleting tenant, tenantId: " + key));
+                }
 
                 return new StatusCodeResult(System.Net.HttpStatusCode.Accepted, this);
             }
