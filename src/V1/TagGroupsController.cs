@@ -167,7 +167,7 @@ namespace ElleLix.Historian.OData.V1
         {
             try
             {
-                var queryExpand = (opts.SelectExpand != null) ? opts.SelectExpand.RawExpand : string.Empty;
+                var queryExpand = (opts.SelectExpand != null) ? opts.SelectExpand.RawExpand ?? string.Empty : string.Empty;
 
                 var tagGroup = await FetchGroup(key);
 

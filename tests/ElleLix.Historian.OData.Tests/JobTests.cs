@@ -177,6 +177,7 @@ namespace ElleLix.Historian.OData.Tests
                 var reactor = server.GetJson("TagGroups?$expand=Tags,Groups")["value"].Single(g => (string)g["GroupID"] == "Reactor");
                 var groups = server.GetJson("TagGroups('Reactor')/Groups");
                 var paged = server.GetJson("TagGroups?$expand=Tags,Groups&$skip=1&$top=1")["value"].Single();
+                var selected = server.GetJson("TagGroups('Reactor')?$select=GroupName")["value"].Single();
                 ODataControllerBase.IsOnPremise = true;
                 try
                 {
@@ -196,6 +197,7 @@ namespace ElleLix.Historian.OData.Tests
                 Assert.Equal(new[] { "A", "B" }, reactor["Tags"].Select(v => (string)v["FQN"]));
                 Assert.Equal("Cooling", (string)reactor["Groups"].Single()["GroupName"]);
                 Assert.Equal("Cooling", (string)groups["value"].Single()["GroupID"]);
+                Assert.Equal("Reactor", (string)selected["GroupName"]);
                 Assert.Equal("Reactor:A,B:Cooling", paged["GroupID"] + ":" + string.Join(",", paged["Tags"].Select(v => (string)v["FQN"])) + ":" + paged["Groups"].Single()["GroupID"]);
                 server.Principal = new GenericPrincipal(new GenericIdentity(string.Empty), null);
                 Assert.Equal(HttpStatusCode.Unauthorized, server.Get("TagGroups('Reactor')/$links/Tags").StatusCode);
