@@ -120,6 +120,11 @@ namespace ElleLix.Historian.OData.V1
 		[AcceptVerbs("GET")]
 		public async Task<IEnumerable<string>> CreateLink([FromODataUri] string name, [FromODataUri] string value, string navigationProperty)
 		{
+			if (!IsUserAuthorized())
+			{
+				throw new HttpResponseException(HttpStatusCode.Unauthorized);
+			}
+
 			if (name.ToUpperInvariant() != "Source".ToUpperInvariant())
 			{
 				throw new HttpResponseException(HttpStatusCode.BadRequest);

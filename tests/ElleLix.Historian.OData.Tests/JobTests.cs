@@ -219,6 +219,8 @@ namespace ElleLix.Historian.OData.Tests
                 Assert.Equal(new[] { "A", "B" }, tags["value"].Select(v => (string)v["FQN"]));
                 Assert.Equal("Reactor", (string)name["value"]);
                 Assert.Equal(HttpStatusCode.NotFound, server.Get("TagPropertyValues('Cooling')/Value").StatusCode);
+                server.Principal = new GenericPrincipal(new GenericIdentity(string.Empty), null);
+                Assert.Equal(HttpStatusCode.Unauthorized, server.Get("TagPropertyValues(Name='Source',Value='Reactor')/$links/Tags").StatusCode);
             }
         }
 
