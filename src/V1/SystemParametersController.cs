@@ -31,7 +31,7 @@ namespace ElleLix.Historian.OData.V1
         public async Task<IEnumerable<SystemParameter>> Get(ODataQueryOptions opts)
         {
             //for qicklaunch we need to add impersonation to get the right sa/local port
-            var winId = (WindowsIdentity)User.Identity;
+            var winId = User.Identity as WindowsIdentity;
             WindowsImpersonationContext ctx = null;
             try
             {
@@ -46,7 +46,7 @@ namespace ElleLix.Historian.OData.V1
                 var top = CommonUtil.PreValidateTop(opts);
                 var skip = CommonUtil.PreValidateSkip(opts);
                 var filter = opts.Filter == null ? null : opts.Filter.RawValue;
-                ctx = winId.Impersonate();
+                ctx = winId?.Impersonate();
                 IEnumerable<Models.SystemParameter> queryResult;
                 queryResult = respository.GetAll(filter);
                 queryResult = ApplySkipAndTop(queryResult, skip, top);

@@ -229,6 +229,7 @@ namespace ElleLix.Historian.OData.Tests
         {
             using (var server = new TestServer())
             {
+                Assert.Equal(2, server.GetJson("SystemParameters")["value"].Count());
                 server.Principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
 
                 var filtered = server.GetJson("SystemParameters?$filter=Name eq 'HistoryCacheSize'");
