@@ -120,6 +120,11 @@ namespace ElleLix.Historian.OData.V1
 		[AcceptVerbs("GET")]
 		public async Task<IEnumerable<string>> CreateLink([FromODataUri] string name, [FromODataUri] string value, string navigationProperty)
 		{
+			if (!IsUserAuthorized())
+			{
+				throw new HttpResponseException(HttpStatusCode.Unauthorized);
+			}
+
 			if (name.ToUpperInvariant() != "Source".ToUpperInvariant())
 			{
 				throw new HttpResponseException(HttpStatusCode.BadRequest);
@@ -191,18 +196,18 @@ namespace ElleLix.Historian.OData.V1
 
         public async Task<IHttpActionResult> GetValue([FromODataUri] string key)
         {
-            var tagGroupRepository = await RepositoryFactory.GetTagGroupRepositoryAsync(User);
+            var tagGroupRepository = await RepositoryFactory.GetDataSourceRepositoryAsync(User);
             if (tagGroupRepository == null)
                 throw new HttpResponseException(HttpStatusCode.BadRequest);
 
-            var tagGroup = await tagGroupRepository.GetTagGroupByIdAsync(key);
+            var tagGroup = await tagGroupRepository.GetDataSourceByNameAsync(key);
             if (tagGroup == null)
             {
                 return NotFound();
             }
             else
             {
-                return Ok(tagGroup.GroupName);
+                return Ok(tagGroup.DataSourceName);
             }
         }
 

@@ -182,14 +182,18 @@ namespace ElleLix.Historian.OData.Tests
             {
                 var reactor = server.GetJson("TagGroups?$expand=Tags,Groups")["value"].Single(g => (string)g["GroupID"] == "Reactor");
                 var groups = server.GetJson("TagGroups('Reactor')/Groups");
+                var paged = server.GetJson("TagGroups?$expand=Tags,Groups&$skip=1&$top=1")["value"].Single();
+                var selected = server.GetJson("TagGroups('Reactor')?$select=GroupName")["value"].Single();
                 ODataControllerBase.IsOnPremise = true;
                 try
                 {
                     var tags = server.GetJson("TagGroups('Reactor')/Tags");
                     var page = server.GetJson("TagGroups?$top=2");
+                    var groupLinks = server.GetJson("TagGroups('Reactor')/$links/Groups");
 
                     Assert.Equal(new[] { "A", "B" }, tags["value"].Select(v => (string)v["FQN"]));
                     Assert.Equal(2, page["value"].Count());
+                    Assert.EndsWith("Groups('Cooling')", (string)groupLinks["value"].Single());
                 }
                 finally
                 {
@@ -199,6 +203,10 @@ namespace ElleLix.Historian.OData.Tests
                 Assert.Equal(new[] { "A", "B" }, reactor["Tags"].Select(v => (string)v["FQN"]));
                 Assert.Equal("Cooling", (string)reactor["Groups"].Single()["GroupName"]);
                 Assert.Equal("Cooling", (string)groups["value"].Single()["GroupID"]);
+                Assert.Equal("Reactor", (string)selected["GroupName"]);
+                Assert.Equal("Reactor:A,B:Cooling", paged["GroupID"] + ":" + string.Join(",", paged["Tags"].Select(v => (string)v["FQN"])) + ":" + paged["Groups"].Single()["GroupID"]);
+                server.Principal = new GenericPrincipal(new GenericIdentity(string.Empty), null);
+                Assert.Equal(HttpStatusCode.Unauthorized, server.Get("TagGroups('Reactor')/$links/Tags").StatusCode);
             }
         }
 
@@ -216,6 +224,9 @@ namespace ElleLix.Historian.OData.Tests
                 Assert.Equal("Utilities", (string)source["Value"]);
                 Assert.Equal(new[] { "A", "B" }, tags["value"].Select(v => (string)v["FQN"]));
                 Assert.Equal("Reactor", (string)name["value"]);
+                Assert.Equal(HttpStatusCode.NotFound, server.Get("TagPropertyValues('Cooling')/Value").StatusCode);
+                server.Principal = new GenericPrincipal(new GenericIdentity(string.Empty), null);
+                Assert.Equal(HttpStatusCode.Unauthorized, server.Get("TagPropertyValues(Name='Source',Value='Reactor')/$links/Tags").StatusCode);
             }
         }
 
@@ -224,6 +235,7 @@ namespace ElleLix.Historian.OData.Tests
         {
             using (var server = new TestServer())
             {
+                Assert.Equal(2, server.GetJson("SystemParameters")["value"].Count());
                 server.Principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
 
                 var filtered = server.GetJson("SystemParameters?$filter=Name eq 'HistoryCacheSize'");
@@ -249,6 +261,8 @@ namespace ElleLix.Historian.OData.Tests
                 Assert.Equal("Hourly", (string)server.GetJson("DataSubscriptions('" + id + "')")["DataSubscriptionName"]);
                 Assert.Equal(HttpStatusCode.OK, server.Send(HttpMethod.Delete, "DataSubscriptions('" + id + "')").StatusCode);
                 Assert.Empty(server.GetJson("DataSubscriptions")["value"]);
+                server.Principal = new GenericPrincipal(new GenericIdentity("guest", "Basic"), null);
+                Assert.Equal(HttpStatusCode.BadRequest, server.Get("DataSubscriptions").StatusCode);
             }
         }
 
