@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
@@ -551,13 +552,14 @@ namespace ElleLix.Historian.OData.V1
         /// </summary>
         /// <param name="result">Analog summary results.</param>
         /// <param name="expand">Expand string.</param>
-        /// <param name="opts">Query options for raw.</param>
+        /// <param name="opts">Query options of the summaries (the raw lookups take only their model).</param>
         /// <returns>Appended analog summaries</returns>
         private async Task<IEnumerable<AnalogSummary>> ExpandRawFromSummary(IEnumerable<AnalogSummary> result,
             string expand, ODataQueryOptions opts)
         {
             var dictRaw = new Dictionary<string, IEnumerable<ProcessValue>>();
-            var options = new ODataQueryOptions(opts.Context, Request);
+            var options = new ODataQueryOptions(new ODataQueryContext(opts.Context.Model, typeof(ProcessValue)),
+                new HttpRequestMessage(HttpMethod.Get, Request.RequestUri.GetLeftPart(UriPartial.Path)));
 
             foreach (var summary in result)
             {

@@ -605,7 +605,8 @@ namespace ElleLix.Historian.OData.V1
         {
             Dictionary<string, IEnumerable<ProcessValue>> dictRaw = new Dictionary<string, IEnumerable<ProcessValue>>();
 
-            ODataQueryOptions options = new ODataQueryOptions(opts.Context, Request);
+            ODataQueryOptions options = new ODataQueryOptions(new ODataQueryContext(opts.Context.Model, typeof(ProcessValue)),
+                new HttpRequestMessage(HttpMethod.Get, Request.RequestUri.GetLeftPart(UriPartial.Path)));
 
             foreach (StateSummary stateSummary in result)
             {

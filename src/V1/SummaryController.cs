@@ -408,7 +408,8 @@ namespace ElleLix.Historian.OData.V1
         {
             Dictionary<string, IEnumerable<ProcessValue>> dictRaw = new Dictionary<string, IEnumerable<ProcessValue>>();
 
-            var options = new ODataQueryOptions(opts.Context, this.Request);
+            var options = new ODataQueryOptions(new ODataQueryContext(opts.Context.Model, typeof(ProcessValue)),
+                new HttpRequestMessage(HttpMethod.Get, this.Request.RequestUri.GetLeftPart(UriPartial.Path)));
 
             foreach(Summary s in result)
             {

@@ -94,6 +94,7 @@ namespace ElleLix.Historian.OData.Tests
                 var raw = server.GetJson("Summary('A')/Raw");
                 var links = server.GetJson("Summary('A')/$links/Raw");
                 var posted = JObject.Parse(server.Read(server.Send(HttpMethod.Post, "Summary", "{\"FQN\":[\"A\"],\"StartDateTime\":\"2020-03-28T00:00:00Z\",\"EndDateTime\":\"2020-03-28T01:00:00Z\",\"Select\":\"Analog\"}")));
+                var both = server.GetJson("Summary?$filter=(FQN eq 'A' or FQN eq 'B')" + SummaryRange + "&$expand=Raw")["value"];
 
                 Assert.Equal(3.5, (double)summary["Analog"]["Average"]);
                 Assert.Equal(7.0, (double)summary["Analog"]["Maximum"]);
@@ -102,6 +103,7 @@ namespace ElleLix.Historian.OData.Tests
                 Assert.Equal(9, raw["value"].Count());
                 Assert.Equal("http://localhost/Historian/v1/Summary('A')/Raw('A')", (string)links["value"][0]);
                 Assert.Equal(1.5, (double)posted.SelectToken("value[0].Analog.Average"));
+                Assert.Equal(new[] { "A:9", "B:1" }, both.Select(s => s["FQN"] + ":" + s["Raw"].Count()));
             }
         }
 
@@ -114,11 +116,13 @@ namespace ElleLix.Historian.OData.Tests
             using (var server = new TestServer(data))
             {
                 var hourly = server.GetJson("AnalogSummary?$filter=FQN eq 'A'" + SummaryRange + "&Resolution=3600000");
+                var next = server.GetJson((string)server.GetJson("AnalogSummary?$filter=FQN eq 'A'" + SummaryRange + "&Resolution=1000&$expand=Raw")["odata.nextLink"]);
                 var daily = JObject.Parse(server.Read(server.Send(HttpMethod.Post, "AnalogSummary", "{\"FQN\":[\"D\"],\"StartDateTime\":\"2020-03-27T23:00:00Z\",\"EndDateTime\":\"2020-03-30T22:00:00Z\",\"PredefinedSummary\":\"Daily\",\"TimeZone\":\"CET\"}")));
 
                 Assert.Equal(new[] { 1.5, 5.5 }, hourly["value"].Select(v => (double)v["Average"]));
                 Assert.Equal(new[] { 24, 23, 24 }, daily["value"].Select(v => (int)v["Count"]));
                 Assert.Equal(new DateTimeOffset(2020, 3, 29, 22, 0, 0, TimeSpan.Zero), (DateTimeOffset)daily.SelectToken("value[1].EndDateTime"));
+                Assert.Equal(new[] { 2200, 9 }, new[] { next["value"].Count(), next["value"][0]["Raw"].Count() });
             }
         }
 
@@ -128,9 +132,11 @@ namespace ElleLix.Historian.OData.Tests
             using (var server = new TestServer())
             {
                 var states = server.GetJson("StateSummary?$filter=FQN eq 'S'" + SummaryRange)["value"];
+                var next = server.GetJson((string)server.GetJson("StateSummary?$filter=FQN eq 'S'" + SummaryRange + "&Resolution=1000&$expand=Raw")["odata.nextLink"]);
 
                 Assert.Equal(new[] { "0:50", "1:50" }, states.Select(s => s["Value"] + ":" + s["Percent"]).OrderBy(s => s));
                 Assert.Equal(1, (int)states.Single(s => (double)s["Value"] == 0)["CountContained"]);
+                Assert.Equal(new[] { 2200, 2 }, new[] { next["value"].Count(), next["value"][0]["Raw"].Count() });
             }
         }
 
