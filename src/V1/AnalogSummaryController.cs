@@ -428,7 +428,7 @@ namespace ElleLix.Historian.OData.V1
                     }
 
                     cacheService.StoreSkipToken(skipTokenId, result.SkipToken);
-                    Request.Properties.Add("SkipToken", skipTokenId);
+                    opts.Request.Properties["SkipToken"] = skipTokenId;
                 }
                 else
                 {

@@ -476,7 +476,7 @@ namespace ElleLix.Historian.OData.V1
                         skipToken = Guid.NewGuid().ToString();
                     }
                     cacheService.StoreSkipToken(skipToken, queryResults.SkipToken);
-                    Request.Properties.Add("SkipToken", skipToken);
+                    opts.Request.Properties["SkipToken"] = skipToken;
                 }
                 else
                 {

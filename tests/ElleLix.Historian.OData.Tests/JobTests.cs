@@ -113,30 +113,39 @@ namespace ElleLix.Historian.OData.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"));
             var data = TestServer.CreateData();
             data.Values.AddRange(Enumerable.Range(0, 72).Select(i => new DataValue { FQN = "D", DateTime = new DateTimeOffset(2020, 3, 27, 23, 0, 0, TimeSpan.Zero).AddHours(i), Value = 1, OpcQuality = 192 }));
+            data.Values.AddRange(Enumerable.Range(0, 10002).Select(i => new DataValue { FQN = i % 2 == 0 ? "P" : "Q", DateTime = new DateTimeOffset(2020, 3, 28, 0, 0, 0, TimeSpan.Zero).AddSeconds(i / 2), Value = 1 }));
             using (var server = new TestServer(data))
             {
                 var hourly = server.GetJson("AnalogSummary?$filter=FQN eq 'A'" + SummaryRange + "&Resolution=3600000");
                 var next = server.GetJson((string)server.GetJson("AnalogSummary?$filter=FQN eq 'A'" + SummaryRange + "&Resolution=1000&$expand=Raw")["odata.nextLink"]);
+                var both = server.GetJson("AnalogSummary?$filter=(FQN eq 'P' or FQN eq 'Q')" + SummaryRange + "&$expand=Raw");
                 var daily = JObject.Parse(server.Read(server.Send(HttpMethod.Post, "AnalogSummary", "{\"FQN\":[\"D\"],\"StartDateTime\":\"2020-03-27T23:00:00Z\",\"EndDateTime\":\"2020-03-30T22:00:00Z\",\"PredefinedSummary\":\"Daily\",\"TimeZone\":\"CET\"}")));
 
                 Assert.Equal(new[] { 1.5, 5.5 }, hourly["value"].Select(v => (double)v["Average"]));
                 Assert.Equal(new[] { 24, 23, 24 }, daily["value"].Select(v => (int)v["Count"]));
                 Assert.Equal(new DateTimeOffset(2020, 3, 29, 22, 0, 0, TimeSpan.Zero), (DateTimeOffset)daily.SelectToken("value[1].EndDateTime"));
                 Assert.Equal(new[] { 2200, 9 }, new[] { next["value"].Count(), next["value"][0]["Raw"].Count() });
+                Assert.Equal(new[] { 5000, 5000 }, both["value"].Select(v => v["Raw"].Count()));
+                Assert.Null(both["odata.nextLink"]);
             }
         }
 
         [Fact]
         public void StateSummaryGivesTheTimeInEachState()
         {
-            using (var server = new TestServer())
+            var data = TestServer.CreateData();
+            data.Values.AddRange(Enumerable.Range(0, 10002).Select(i => new DataValue { FQN = i % 2 == 0 ? "P" : "Q", DateTime = new DateTimeOffset(2020, 3, 28, 0, 0, 0, TimeSpan.Zero).AddSeconds(i / 2), Value = 1 }));
+            using (var server = new TestServer(data))
             {
                 var states = server.GetJson("StateSummary?$filter=FQN eq 'S'" + SummaryRange)["value"];
                 var next = server.GetJson((string)server.GetJson("StateSummary?$filter=FQN eq 'S'" + SummaryRange + "&Resolution=1000&$expand=Raw")["odata.nextLink"]);
+                var both = server.GetJson("StateSummary?$filter=(FQN eq 'P' or FQN eq 'Q')" + SummaryRange + "&$expand=Raw");
 
                 Assert.Equal(new[] { "0:50", "1:50" }, states.Select(s => s["Value"] + ":" + s["Percent"]).OrderBy(s => s));
                 Assert.Equal(1, (int)states.Single(s => (double)s["Value"] == 0)["CountContained"]);
                 Assert.Equal(new[] { 2200, 2 }, new[] { next["value"].Count(), next["value"][0]["Raw"].Count() });
+                Assert.Equal(new[] { 5000, 5000 }, both["value"].Select(v => v["Raw"].Count()));
+                Assert.Null(both["odata.nextLink"]);
             }
         }
 
