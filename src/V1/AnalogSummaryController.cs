@@ -213,7 +213,7 @@ namespace ElleLix.Historian.OData.V1
                     var tagFilterClause = "FQN eq '" + ODataControllerBase.DecodeKeyValue(key).EscapeODataFilter() + "'";
 
                     var filterValue = (opts.Filter == null) ? tagFilterClause :
-                        $"{tagFilterClause} and {opts.Filter.RawValue}";
+                        $"{tagFilterClause} and ({opts.Filter.RawValue})";
 
                     var updatedFilterOption = new FilterQueryOption(filterValue, opts.Context);
                     query = QueryHelper.BuildSummaryQuery(Request, updatedFilterOption, opts);
@@ -402,7 +402,7 @@ namespace ElleLix.Historian.OData.V1
                 else
                 {
                     var filterClause = "FQN eq '" + ODataControllerBase.DecodeKeyValue(key).EscapeODataFilter() + "'";
-                    var query1 = (opts.Filter == null) ? filterClause : $"{filterClause} and {opts.Filter.RawValue}";
+                    var query1 = (opts.Filter == null) ? filterClause : $"{filterClause} and ({opts.Filter.RawValue})";
 
                     var updatedFilterOption = new FilterQueryOption(query1, opts.Context);
                     query = QueryHelper.BuildQuery(Request, updatedFilterOption);

@@ -223,7 +223,7 @@ namespace ElleLix.Historian.OData.V1
                 {
                     // client is wrapping the query string values with single quote already.
                     var fqn = StringExtension.EscapeODataFilter(DecodeKeyValue(key));
-                    var queryString = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and " + opts.Filter.RawValue) , opts.Context);
+                    var queryString = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and (" + opts.Filter.RawValue + ")") , opts.Context);
 
                     query = QueryHelper.BuildSummaryQuery(Request, queryString, opts);
 
@@ -451,7 +451,7 @@ namespace ElleLix.Historian.OData.V1
                 {
                     // client is wrapping the query string values with single quote already.
                     var fqn = StringExtension.EscapeODataFilter(DecodeKeyValue(key));
-                    var queryString = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and " + opts.Filter.RawValue), opts.Context);
+                    var queryString = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and (" + opts.Filter.RawValue + ")"), opts.Context);
 
                     query = QueryHelper.BuildQuery(Request, queryString);
                 }

@@ -134,7 +134,7 @@ namespace ElleLix.Historian.OData.V1
                 }
 
                 var fqnFilter = "FQN eq '" + DecodeKeyValue(key).EscapeODataFilter() + "'";
-                var effectiveQuery = opts.Filter == null ? fqnFilter : fqnFilter + " and " + opts.Filter.RawValue;
+                var effectiveQuery = opts.Filter == null ? fqnFilter : fqnFilter + " and (" + opts.Filter.RawValue + ")";
 
                 string queryExpand = opts.SelectExpand != null ? opts.SelectExpand.RawExpand : string.Empty;
 
@@ -229,7 +229,7 @@ namespace ElleLix.Historian.OData.V1
                 else
                 {
                     var fqnFilter = "FQN eq '" + DecodeKeyValue(key).EscapeODataFilter() + "'";
-                    var effectiveQuery = opts.Filter == null ? fqnFilter : fqnFilter + " and " + opts.Filter.RawValue;
+                    var effectiveQuery = opts.Filter == null ? fqnFilter : fqnFilter + " and (" + opts.Filter.RawValue + ")";
 
                     query = QueryHelper.BuildQuery(Request, new FilterQueryOption(effectiveQuery, opts.Context));
                 }
