@@ -524,7 +524,7 @@ namespace ElleLix.Historian.OData.V1
                 summaryQueryParameter.StartTime = queryRange.Item1;
                 summaryQueryParameter.EndTime = queryRange.Item2;
                 summaryQueryParameter.Resolution = queryRange.Item3;
-                query.QueryTimeout = 0;
+                summaryQueryParameter.QueryTimeout = 0;
                 var summaries = Task.Run(() => analogSummaryRepository.GetValues(token, summaryQueryParameter, null))
                     .GetAwaiter().GetResult()
                     .Select(summaryValue => AnalogSummary.FromModel(summaryValue));
