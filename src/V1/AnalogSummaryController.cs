@@ -458,43 +458,43 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildSummaryQueryOptions();
             var summaries = await Get(key, opts);
-            var singleSummary = summaries.First();
-            return Ok(singleSummary.FQN);
+            var singleSummary = summaries.FirstOrDefault();
+            return singleSummary == null ? (IHttpActionResult)NotFound() : Ok(singleSummary.FQN);
         }
 
         public async Task<IHttpActionResult> GetProcessValueDateTime([FromODataUri]string key)
         {
             var opts = BuildProcessValueQueryOptions();
             var values = await GetRaw(key, opts);
-            return Ok(values.First().DateTime);
+            return values.Any() ? Ok(values.First().DateTime) : (IHttpActionResult)NotFound();
         }        
 
         public async Task<IHttpActionResult> GetProcessValueFQN([FromODataUri]string key)
         {
             var opts = BuildProcessValueQueryOptions();
             var values = await GetRaw(key, opts);
-            return Ok(values.First().FQN);
+            return values.Any() ? Ok(values.First().FQN) : (IHttpActionResult)NotFound();
         }
 
         public async Task<IHttpActionResult> GetProcessValueOpcQuality([FromODataUri]string key)
         {
             var opts = BuildProcessValueQueryOptions();
             var values = await GetRaw(key, opts);
-            return Ok(values.First().OpcQuality);
+            return values.Any() ? Ok(values.First().OpcQuality) : (IHttpActionResult)NotFound();
         }
 
         public async Task<IHttpActionResult> GetProcessValueText([FromODataUri]string key)
         {
             var opts = BuildProcessValueQueryOptions();
             var values = await GetRaw(key, opts);
-            return Ok(values.First().Text);
+            return values.Any() ? Ok(values.First().Text) : (IHttpActionResult)NotFound();
         }
 
         public async Task<IHttpActionResult> GetProcessValueValue([FromODataUri]string key)
         {
             var opts = BuildProcessValueQueryOptions();
             var values = await GetRaw(key, opts);
-            return Ok(values.First().Value);
+            return values.Any() ? Ok(values.First().Value) : (IHttpActionResult)NotFound();
         }
 
         private ODataQueryOptions BuildProcessValueQueryOptions()

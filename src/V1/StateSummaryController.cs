@@ -525,6 +525,8 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildSummaryQueryOptions();
             var result = await Get(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().FQN;
             return Ok(firstResult);
 
@@ -534,6 +536,8 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildProcessValueQueryOptions();
             var result = await GetRaw(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().FQN;
             return Ok(firstResult);
         }
@@ -542,6 +546,8 @@ namespace ElleLix.Historian.OData.V1
         {
             ODataQueryOptions opts = BuildProcessValueQueryOptions();
             var result = await GetRaw(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().DateTime;
             return Ok(firstResult);
         }
@@ -550,6 +556,8 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildProcessValueQueryOptions();
             var result = await GetRaw(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().OpcQuality;
             return Ok(firstResult);
         }
@@ -558,6 +566,8 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildProcessValueQueryOptions();
             var result = await GetRaw(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().Text;
             return Ok(firstResult);
         }
@@ -566,6 +576,8 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildProcessValueQueryOptions();
             var result = await GetRaw(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().Value;
             return Ok(firstResult);
         }

@@ -345,9 +345,9 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = this.BuildSummaryQueryOptions();
 
-            var summary = (await this.Get(key, opts)).First();
+            var summary = (await this.Get(key, opts)).FirstOrDefault();
 
-            return this.Ok(summary.FQN);
+            return summary == null ? (IHttpActionResult)this.NotFound() : this.Ok(summary.FQN);
         }
 
         public async Task<IHttpActionResult> GetProcessValueDateTime([FromODataUri] string key)
@@ -356,7 +356,7 @@ namespace ElleLix.Historian.OData.V1
 
             var processValues = await this.GetRaw(key, opts);
 
-            return this.Ok(processValues.First().DateTime);
+            return processValues.Any() ? this.Ok(processValues.First().DateTime) : (IHttpActionResult)this.NotFound();
         }
 
         public async Task<IHttpActionResult> GetProcessValueFQN([FromODataUri] string key)
@@ -365,7 +365,7 @@ namespace ElleLix.Historian.OData.V1
 
             var processValues = await this.GetRaw(key, opts);
 
-            return this.Ok(processValues.First().FQN);
+            return processValues.Any() ? this.Ok(processValues.First().FQN) : (IHttpActionResult)this.NotFound();
         }
 
         public async Task<IHttpActionResult> GetProcessValueOpcQuality([FromODataUri] string key)
@@ -374,7 +374,7 @@ namespace ElleLix.Historian.OData.V1
 
             var processValues = await this.GetRaw(key, opts);
 
-            return this.Ok(processValues.First().OpcQuality);
+            return processValues.Any() ? this.Ok(processValues.First().OpcQuality) : (IHttpActionResult)this.NotFound();
         }
 
         public async Task<IHttpActionResult> GetProcessValueText([FromODataUri] string key)
@@ -383,7 +383,7 @@ namespace ElleLix.Historian.OData.V1
 
             var processValues = await this.GetRaw(key, opts);
 
-            return this.Ok(processValues.First().Text);
+            return processValues.Any() ? this.Ok(processValues.First().Text) : (IHttpActionResult)this.NotFound();
         }
 
         public async Task<IHttpActionResult> GetProcessValueValue([FromODataUri] string key)
@@ -392,7 +392,7 @@ namespace ElleLix.Historian.OData.V1
 
             var processValues = await this.GetRaw(key, opts);
 
-            return this.Ok(processValues.First().Value);
+            return processValues.Any() ? this.Ok(processValues.First().Value) : (IHttpActionResult)this.NotFound();
         }
         private ODataQueryOptions BuildProcessValueQueryOptions()
         {
