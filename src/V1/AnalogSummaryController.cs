@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
@@ -212,7 +213,7 @@ namespace ElleLix.Historian.OData.V1
                     var tagFilterClause = "FQN eq '" + ODataControllerBase.DecodeKeyValue(key).EscapeODataFilter() + "'";
 
                     var filterValue = (opts.Filter == null) ? tagFilterClause :
-                        $"{tagFilterClause} and {opts.Filter.RawValue}";
+                        $"{tagFilterClause} and ({opts.Filter.RawValue})";
 
                     var updatedFilterOption = new FilterQueryOption(filterValue, opts.Context);
                     query = QueryHelper.BuildSummaryQuery(Request, updatedFilterOption, opts);
@@ -401,7 +402,7 @@ namespace ElleLix.Historian.OData.V1
                 else
                 {
                     var filterClause = "FQN eq '" + ODataControllerBase.DecodeKeyValue(key).EscapeODataFilter() + "'";
-                    var query1 = (opts.Filter == null) ? filterClause : $"{filterClause} and {opts.Filter.RawValue}";
+                    var query1 = (opts.Filter == null) ? filterClause : $"{filterClause} and ({opts.Filter.RawValue})";
 
                     var updatedFilterOption = new FilterQueryOption(query1, opts.Context);
                     query = QueryHelper.BuildQuery(Request, updatedFilterOption);
@@ -427,7 +428,7 @@ namespace ElleLix.Historian.OData.V1
                     }
 
                     cacheService.StoreSkipToken(skipTokenId, result.SkipToken);
-                    Request.Properties.Add("SkipToken", skipTokenId);
+                    opts.Request.Properties["SkipToken"] = skipTokenId;
                 }
                 else
                 {
@@ -457,43 +458,43 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildSummaryQueryOptions();
             var summaries = await Get(key, opts);
-            var singleSummary = summaries.First();
-            return Ok(singleSummary.FQN);
+            var singleSummary = summaries.FirstOrDefault();
+            return singleSummary == null ? (IHttpActionResult)NotFound() : Ok(singleSummary.FQN);
         }
 
         public async Task<IHttpActionResult> GetProcessValueDateTime([FromODataUri]string key)
         {
             var opts = BuildProcessValueQueryOptions();
             var values = await GetRaw(key, opts);
-            return Ok(values.First().DateTime);
+            return values.Any() ? Ok(values.First().DateTime) : (IHttpActionResult)NotFound();
         }        
 
         public async Task<IHttpActionResult> GetProcessValueFQN([FromODataUri]string key)
         {
             var opts = BuildProcessValueQueryOptions();
             var values = await GetRaw(key, opts);
-            return Ok(values.First().FQN);
+            return values.Any() ? Ok(values.First().FQN) : (IHttpActionResult)NotFound();
         }
 
         public async Task<IHttpActionResult> GetProcessValueOpcQuality([FromODataUri]string key)
         {
             var opts = BuildProcessValueQueryOptions();
             var values = await GetRaw(key, opts);
-            return Ok(values.First().OpcQuality);
+            return values.Any() ? Ok(values.First().OpcQuality) : (IHttpActionResult)NotFound();
         }
 
         public async Task<IHttpActionResult> GetProcessValueText([FromODataUri]string key)
         {
             var opts = BuildProcessValueQueryOptions();
             var values = await GetRaw(key, opts);
-            return Ok(values.First().Text);
+            return values.Any() ? Ok(values.First().Text) : (IHttpActionResult)NotFound();
         }
 
         public async Task<IHttpActionResult> GetProcessValueValue([FromODataUri]string key)
         {
             var opts = BuildProcessValueQueryOptions();
             var values = await GetRaw(key, opts);
-            return Ok(values.First().Value);
+            return values.Any() ? Ok(values.First().Value) : (IHttpActionResult)NotFound();
         }
 
         private ODataQueryOptions BuildProcessValueQueryOptions()
@@ -523,7 +524,7 @@ namespace ElleLix.Historian.OData.V1
                 summaryQueryParameter.StartTime = queryRange.Item1;
                 summaryQueryParameter.EndTime = queryRange.Item2;
                 summaryQueryParameter.Resolution = queryRange.Item3;
-                query.QueryTimeout = 0;
+                summaryQueryParameter.QueryTimeout = 0;
                 var summaries = Task.Run(() => analogSummaryRepository.GetValues(token, summaryQueryParameter, null))
                     .GetAwaiter().GetResult()
                     .Select(summaryValue => AnalogSummary.FromModel(summaryValue));
@@ -551,13 +552,14 @@ namespace ElleLix.Historian.OData.V1
         /// </summary>
         /// <param name="result">Analog summary results.</param>
         /// <param name="expand">Expand string.</param>
-        /// <param name="opts">Query options for raw.</param>
+        /// <param name="opts">Query options of the summaries (the raw lookups take only their model).</param>
         /// <returns>Appended analog summaries</returns>
         private async Task<IEnumerable<AnalogSummary>> ExpandRawFromSummary(IEnumerable<AnalogSummary> result,
             string expand, ODataQueryOptions opts)
         {
             var dictRaw = new Dictionary<string, IEnumerable<ProcessValue>>();
-            var options = new ODataQueryOptions(opts.Context, Request);
+            var options = new ODataQueryOptions(new ODataQueryContext(opts.Context.Model, typeof(ProcessValue)),
+                new HttpRequestMessage(HttpMethod.Get, Request.RequestUri.GetLeftPart(UriPartial.Path)));
 
             foreach (var summary in result)
             {

@@ -223,7 +223,7 @@ namespace ElleLix.Historian.OData.V1
                 {
                     // client is wrapping the query string values with single quote already.
                     var fqn = StringExtension.EscapeODataFilter(DecodeKeyValue(key));
-                    var queryString = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and " + opts.Filter.RawValue) , opts.Context);
+                    var queryString = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and (" + opts.Filter.RawValue + ")") , opts.Context);
 
                     query = QueryHelper.BuildSummaryQuery(Request, queryString, opts);
 
@@ -451,7 +451,7 @@ namespace ElleLix.Historian.OData.V1
                 {
                     // client is wrapping the query string values with single quote already.
                     var fqn = StringExtension.EscapeODataFilter(DecodeKeyValue(key));
-                    var queryString = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and " + opts.Filter.RawValue), opts.Context);
+                    var queryString = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and (" + opts.Filter.RawValue + ")"), opts.Context);
 
                     query = QueryHelper.BuildQuery(Request, queryString);
                 }
@@ -476,7 +476,7 @@ namespace ElleLix.Historian.OData.V1
                         skipToken = Guid.NewGuid().ToString();
                     }
                     cacheService.StoreSkipToken(skipToken, queryResults.SkipToken);
-                    Request.Properties.Add("SkipToken", skipToken);
+                    opts.Request.Properties["SkipToken"] = skipToken;
                 }
                 else
                 {
@@ -525,6 +525,8 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildSummaryQueryOptions();
             var result = await Get(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().FQN;
             return Ok(firstResult);
 
@@ -534,6 +536,8 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildProcessValueQueryOptions();
             var result = await GetRaw(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().FQN;
             return Ok(firstResult);
         }
@@ -542,6 +546,8 @@ namespace ElleLix.Historian.OData.V1
         {
             ODataQueryOptions opts = BuildProcessValueQueryOptions();
             var result = await GetRaw(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().DateTime;
             return Ok(firstResult);
         }
@@ -550,6 +556,8 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildProcessValueQueryOptions();
             var result = await GetRaw(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().OpcQuality;
             return Ok(firstResult);
         }
@@ -558,6 +566,8 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildProcessValueQueryOptions();
             var result = await GetRaw(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().Text;
             return Ok(firstResult);
         }
@@ -566,6 +576,8 @@ namespace ElleLix.Historian.OData.V1
         {
             var opts = BuildProcessValueQueryOptions();
             var result = await GetRaw(key, opts);
+            if (!result.Any())
+                return NotFound();
             var firstResult = result.First().Value;
             return Ok(firstResult);
         }
@@ -605,7 +617,8 @@ namespace ElleLix.Historian.OData.V1
         {
             Dictionary<string, IEnumerable<ProcessValue>> dictRaw = new Dictionary<string, IEnumerable<ProcessValue>>();
 
-            ODataQueryOptions options = new ODataQueryOptions(opts.Context, Request);
+            ODataQueryOptions options = new ODataQueryOptions(new ODataQueryContext(opts.Context.Model, typeof(ProcessValue)),
+                new HttpRequestMessage(HttpMethod.Get, Request.RequestUri.GetLeftPart(UriPartial.Path)));
 
             foreach (StateSummary stateSummary in result)
             {
