@@ -327,9 +327,8 @@ namespace ElleLix.Historian.OData.V1
 
                 if (IsOnPremise)
                 {
-                    groups = repository.GetAll(key, (skip + skipToken).ToString())
-                        .Select(TagGroup.FromModel)
-                        .Take(top == 0 ? int.MaxValue : top).ToArray();
+                    groups = ApplySkipAndTop(repository.GetAll(key, (skip + skipToken).ToString())
+                        .Select(TagGroup.FromModel), 0, top).ToArray();
                 }
                 else
                 {
