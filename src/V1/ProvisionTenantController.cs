@@ -81,11 +81,11 @@ namespace ElleLix.Historian.OData.V1
             }
             catch (Exception ex)
             {
-                var ErrBattleId = Guid.NewGuid();
+                var errorId = Guid.NewGuid();
                 ElleLixEventSource.Log.Error(
-                    string.Format("Error in provisioning tenant, errorId:{0}, tenantId: {1}\r\nMessage:{2}", ErrBattleId, tenantModel.TenantId, ex));
+                    string.Format("Error in provisioning tenant, errorId:{0}, tenantId: {1}\r\nMessage:{2}", errorId, tenantModel.TenantId, ex));
                 
-                return InternalServerError(new Exception(string.Format("Error in provisioning tenant, errorId:{0}, tenantId: {1}", ErrBattleId, tenantModel.TenantId)));
+                return InternalServerError(new Exception(string.Format("Error in provisioning tenant, errorId:{0}, tenantId: {1}", errorId, tenantModel.TenantId)));
             }
 
             var response = new HttpResponseMessage(HttpStatusCode.Accepted);
