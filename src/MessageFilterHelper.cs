@@ -109,18 +109,18 @@ namespace ElleLix.Historian.OData
 
             document.Descendants()
                 .Where(node => node.HasAttributes)
-                .Where(attribute => attribute.FirstAttribute.Value.ToUpperInvariant().Contains(DailySummaries)
-                         || attribute.LastAttribute.Value.ToUpperInvariant().Contains(DailySummaries)).Remove();
+                .Where(node => node.FirstAttribute.Value.ToUpperInvariant().Contains(DailySummaries)
+                         || node.LastAttribute.Value.ToUpperInvariant().Contains(DailySummaries)).Remove();
 
             document.Descendants()
                 .Where(node => node.HasAttributes)
-                .Where(attribute => attribute.FirstAttribute.Value.ToUpperInvariant().Contains(HourlySummaries)
-                         || attribute.LastAttribute.Value.ToUpperInvariant().Contains(HourlySummaries)).Remove();
+                .Where(node => node.FirstAttribute.Value.ToUpperInvariant().Contains(HourlySummaries)
+                         || node.LastAttribute.Value.ToUpperInvariant().Contains(HourlySummaries)).Remove();
 
             document.Descendants()
                 .Where(node => node.HasAttributes)
-                .Where(attribute => attribute.FirstAttribute.Value.ToUpperInvariant().Contains(MinutelySummaries)
-                         || attribute.LastAttribute.Value.ToUpperInvariant().Contains(MinutelySummaries)).Remove();
+                .Where(node => node.FirstAttribute.Value.ToUpperInvariant().Contains(MinutelySummaries)
+                         || node.LastAttribute.Value.ToUpperInvariant().Contains(MinutelySummaries)).Remove();
             
             content = document.ToString();
             return content;
@@ -145,15 +145,15 @@ namespace ElleLix.Historian.OData
 
             document.Descendants()
                 .Where(node => node.HasAttributes)
-                .Where(attribute => attribute.FirstAttribute.Value.ToUpperInvariant().Contains(DailySummaries)).Remove();
+                .Where(node => node.FirstAttribute.Value.ToUpperInvariant().Contains(DailySummaries)).Remove();
 
             document.Descendants()
                 .Where(node => node.HasAttributes)
-                .Where(attribute => attribute.FirstAttribute.Value.ToUpperInvariant().Contains(HourlySummaries)).Remove();
+                .Where(node => node.FirstAttribute.Value.ToUpperInvariant().Contains(HourlySummaries)).Remove();
 
             document.Descendants()
                 .Where(node => node.HasAttributes)
-                .Where(attribute => attribute.FirstAttribute.Value.ToUpperInvariant().Contains(MinutelySummaries)).Remove();
+                .Where(node => node.FirstAttribute.Value.ToUpperInvariant().Contains(MinutelySummaries)).Remove();
 
             content = document.ToString();
             return content;

@@ -213,11 +213,11 @@ namespace ElleLix.Historian.OData
                 return parsedSkipToken;
             }
 
-            var skipTokenString = JsonConvert.DeserializeObject<SkipToken>(skipToken);
+            var token = JsonConvert.DeserializeObject<SkipToken>(skipToken);
 
-            if (skipTokenString != null)
+            if (token != null)
             {
-                string fqnValue = skipTokenString.FQN;
+                string fqnValue = token.FQN;
 
                 if (string.IsNullOrWhiteSpace(fqnValue))
                 {
@@ -225,14 +225,14 @@ namespace ElleLix.Historian.OData
                 }
 
                 DateTime lastValueDateTime;
-                if (!DateTime.TryParse(skipTokenString.EndDateTime, out lastValueDateTime))
+                if (!DateTime.TryParse(token.EndDateTime, out lastValueDateTime))
                 {
                     return null;
                 }
 
                 try
                 {
-                    SummaryQueryParameter query = JsonConvert.DeserializeObject<SummaryQueryParameter>(skipTokenString.QueryParams);
+                    SummaryQueryParameter query = JsonConvert.DeserializeObject<SummaryQueryParameter>(token.QueryParams);
 
                     if (query == null)
                     {
@@ -244,9 +244,9 @@ namespace ElleLix.Historian.OData
                         { "Fqn", fqnValue },
                         { "LastValueTime", lastValueDateTime },
                         { "SummaryQueryParam", query },
-                        { "QueryId", skipTokenString.Qid },
-                        { "RetrievalInstace", skipTokenString.InstanceId },
-                        { "SkipRows", skipTokenString.SkipRows }
+                        { "QueryId", token.Qid },
+                        { "RetrievalInstace", token.InstanceId },
+                        { "SkipRows", token.SkipRows }
                     };
                 }
                 catch (Exception ex)
@@ -332,7 +332,7 @@ namespace ElleLix.Historian.OData
             {
                 int rrecursioncount = 0;
 
-                if (!BuildQueryAsync(filter.FilterClause.Expression, ref queryargs, ref rrecursioncount))
+                if (!BuildQueryArgs(filter.FilterClause.Expression, ref queryargs, ref rrecursioncount))
                 {
                     message.Content = new StringContent("Valid Filter Clause is not provided");
                     throw new HttpResponseException(message);
@@ -1436,11 +1436,11 @@ namespace ElleLix.Historian.OData
                 return parsedSkipToken;
             }
 
-            var skipTokenString = JsonConvert.DeserializeObject<SkipToken>(skipToken);
+            var token = JsonConvert.DeserializeObject<SkipToken>(skipToken);
 
-            if (skipTokenString != null)
+            if (token != null)
             {
-                string fqnValue = skipTokenString.FQN;
+                string fqnValue = token.FQN;
 
                 if (string.IsNullOrWhiteSpace(fqnValue))
                 {
@@ -1448,14 +1448,14 @@ namespace ElleLix.Historian.OData
                 }
 
                 DateTime lastValueDateTime;
-                if (!DateTime.TryParse(skipTokenString.EndDateTime, out lastValueDateTime))
+                if (!DateTime.TryParse(token.EndDateTime, out lastValueDateTime))
                 {
                     return null;
                 }
 
                 try
                 {
-                    var query = JsonConvert.DeserializeObject<HistorianQueryParameter>(skipTokenString.QueryParams);
+                    var query = JsonConvert.DeserializeObject<HistorianQueryParameter>(token.QueryParams);
 
                     if (query == null)
                     {
@@ -1467,9 +1467,9 @@ namespace ElleLix.Historian.OData
                         { "Fqn", fqnValue },
                         { "LastValueTime", lastValueDateTime },
                         { "HistorianQueryParam", query },
-                        { "QueryId", skipTokenString.Qid },
-                        { "RetrievalInstace", skipTokenString.InstanceId },
-                        { "SkipRows", skipTokenString.SkipRows }
+                        { "QueryId", token.Qid },
+                        { "RetrievalInstace", token.InstanceId },
+                        { "SkipRows", token.SkipRows }
                     };
                 }
                 catch (Exception ex)
@@ -1600,7 +1600,7 @@ namespace ElleLix.Historian.OData
         #endregion public methods 
 
         #region internal methods
-        internal static bool BuildQueryAsync(SingleValueNode filterNode, ref ProcessValueQueryArgs queryArgs, ref int rrecursionCount)
+        internal static bool BuildQueryArgs(SingleValueNode filterNode, ref ProcessValueQueryArgs queryArgs, ref int rrecursionCount)
         {
             var valueStack = new Stack<SingleValueNode>();
             valueStack.Push(filterNode);
@@ -1824,11 +1824,11 @@ namespace ElleLix.Historian.OData
             var index = 0;
             for (; index < forAndFilters.Count; index++)
             {
-                var andIndex = 0;
-                for (; andIndex < forOrFilters.Count; andIndex++)
+                var orIndex = 0;
+                for (; orIndex < forOrFilters.Count; orIndex++)
                 {
                     var filterList = new List<ProcessFilterClause>();
-                    filterList.AddRange(forOrFilters[(uint)andIndex]);
+                    filterList.AddRange(forOrFilters[(uint)orIndex]);
 
                     foreach (var filter in forAndFilters[(uint)index])
                     {
@@ -2065,9 +2065,9 @@ namespace ElleLix.Historian.OData
 
             IList<ParseError> parseError;
 
-            TextReader queryString = new StringReader(queryParms[key]);
+            TextReader queryReader = new StringReader(queryParms[key]);
 
-            TSqlScript script = sqlParser.Parse(queryString, out parseError) as TSqlScript;
+            TSqlScript script = sqlParser.Parse(queryReader, out parseError) as TSqlScript;
 
             if (parseError.Count > 0)
             {

@@ -402,9 +402,9 @@ namespace ElleLix.Historian.OData.V1
                 else
                 {
                     var filterClause = "FQN eq '" + ODataControllerBase.DecodeKeyValue(key).EscapeODataFilter() + "'";
-                    var query1 = (opts.Filter == null) ? filterClause : $"{filterClause} and ({opts.Filter.RawValue})";
+                    var filterValue = (opts.Filter == null) ? filterClause : $"{filterClause} and ({opts.Filter.RawValue})";
 
-                    var updatedFilterOption = new FilterQueryOption(query1, opts.Context);
+                    var updatedFilterOption = new FilterQueryOption(filterValue, opts.Context);
                     query = QueryHelper.BuildQuery(Request, updatedFilterOption);
                 }
 
@@ -533,7 +533,7 @@ namespace ElleLix.Historian.OData.V1
                     resultSummaries.AddRange(summaries);
                 }
             });
-            return resultSummaries.OrderBy(time => time.StartDateTime);
+            return resultSummaries.OrderBy(summary => summary.StartDateTime);
         }
 
         /// <summary>

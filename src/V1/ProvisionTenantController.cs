@@ -26,7 +26,7 @@ namespace ElleLix.Historian.OData.V1
 
         public static void ConfigureEntity(ODataModelBuilder modelBuilder)
         {
-            modelBuilder.EntitySet<Tenant>("ProvisionTenant").EntityType.HasKey(ds => ds.TenantId);
+            modelBuilder.EntitySet<Tenant>("ProvisionTenant").EntityType.HasKey(tenant => tenant.TenantId);
         }
 
         [ValidateModel("ElleLix.Historian.OData.ModelValidators.ProvisionTenantModelValidator")]

@@ -65,7 +65,7 @@ namespace ElleLix.Historian.OData.V1
 
                 Dictionary<string, object> parsedSkipToken = null;
 
-                var SelectExpand = opts.SelectExpand != null ? opts.SelectExpand.RawExpand : string.Empty;
+                var queryExpand = opts.SelectExpand != null ? opts.SelectExpand.RawExpand : string.Empty;
 
                 // Check for new skip token ID.
                 var skipToken = !string.IsNullOrWhiteSpace(opts.RawValues.SkipToken)
@@ -140,13 +140,13 @@ namespace ElleLix.Historian.OData.V1
                     cacheService.RemoveSkipToken(skipToken);
                 }
 
-                if (string.IsNullOrEmpty(SelectExpand))
+                if (string.IsNullOrEmpty(queryExpand))
                 {
                     return stateSummaries.ToArray();
                 }
                 else
                 {
-                    return (await ExpandRawFromSummary(stateSummaries, SelectExpand, opts)).ToArray();
+                    return (await ExpandRawFromSummary(stateSummaries, queryExpand, opts)).ToArray();
                 }
             }
             catch (Exception e)
@@ -189,7 +189,7 @@ namespace ElleLix.Historian.OData.V1
 
                 Dictionary<string, object> parsedSkipToken = null;
 
-                var SelectExpand = opts.SelectExpand != null ? opts.SelectExpand.RawExpand : string.Empty;
+                var queryExpand = opts.SelectExpand != null ? opts.SelectExpand.RawExpand : string.Empty;
 
                 // Check for new skip token ID.
                 var skipToken = !string.IsNullOrWhiteSpace(opts.RawValues.SkipToken)
@@ -223,9 +223,9 @@ namespace ElleLix.Historian.OData.V1
                 {
                     // client is wrapping the query string values with single quote already.
                     var fqn = StringExtension.EscapeODataFilter(DecodeKeyValue(key));
-                    var queryString = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and (" + opts.Filter.RawValue + ")") , opts.Context);
+                    var filterOption = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and (" + opts.Filter.RawValue + ")") , opts.Context);
 
-                    query = QueryHelper.BuildSummaryQuery(Request, queryString, opts);
+                    query = QueryHelper.BuildSummaryQuery(Request, filterOption, opts);
 
                 }
 
@@ -257,13 +257,13 @@ namespace ElleLix.Historian.OData.V1
                     cacheService.RemoveSkipToken(skipToken);
                 }
 
-                if (string.IsNullOrEmpty(SelectExpand))
+                if (string.IsNullOrEmpty(queryExpand))
                 {
                     return stateSummaries.ToArray();
                 }
                 else
                 {
-                    return (await ExpandRawFromSummary(stateSummaries, SelectExpand, opts)).ToArray();
+                    return (await ExpandRawFromSummary(stateSummaries, queryExpand, opts)).ToArray();
                 }
             }
             catch (Exception e)
@@ -451,9 +451,9 @@ namespace ElleLix.Historian.OData.V1
                 {
                     // client is wrapping the query string values with single quote already.
                     var fqn = StringExtension.EscapeODataFilter(DecodeKeyValue(key));
-                    var queryString = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and (" + opts.Filter.RawValue + ")"), opts.Context);
+                    var filterOption = new FilterQueryOption("FQN eq '" + fqn + "'" + (opts.Filter == null ? "" : " and (" + opts.Filter.RawValue + ")"), opts.Context);
 
-                    query = QueryHelper.BuildQuery(Request, queryString);
+                    query = QueryHelper.BuildQuery(Request, filterOption);
                 }
 
                 query.Top = CommonUtil.PreValidateTop(opts);
@@ -609,7 +609,7 @@ namespace ElleLix.Historian.OData.V1
                 }
             });
 
-            return resultSummaries.OrderBy(time => time.StartDateTime);
+            return resultSummaries.OrderBy(summary => summary.StartDateTime);
 
         }
 

@@ -34,7 +34,7 @@ namespace ElleLix.Historian.OData.V1
             entityMap.HasKey((Summary summaryValue) => summaryValue.FQN);
             entityMap.HasKey((Summary summaryValue) => summaryValue.StartDateTime);
             entityMap.HasKey((Summary summaryValue) => summaryValue.EndDateTime);
-            entityMap.HasMany(processValue => processValue.Raw);                     //Enable $Ref on "Raw" navigation property
+            entityMap.HasMany(summaryValue => summaryValue.Raw);                     //Enable $Ref on "Raw" navigation property
             var navProp = new[] { "Raw" };
             BuildNavigationLink(summary, "FQN", navProp);
         }
@@ -90,16 +90,16 @@ namespace ElleLix.Historian.OData.V1
 
                 Request.Properties.Add("LicenseViolation", summaryValues.LicenseViolation);
 
-                var systemValues = summaryValues.Select(Summary.FromModel);
+                var summaries = summaryValues.Select(Summary.FromModel);
                 Summary[] fetchRaws;
                 //If raw is present in $expand then fetch the values for raw and construct during response
                 if (string.IsNullOrEmpty(queryExpand))
                 {
-                    fetchRaws = systemValues.ToArray();
+                    fetchRaws = summaries.ToArray();
                 }
                 else
                 {
-                    fetchRaws = (await this.ExpandRawFromSummary(systemValues, queryExpand, opts)).ToArray();
+                    fetchRaws = (await this.ExpandRawFromSummary(summaries, queryExpand, opts)).ToArray();
                 }
 
                 return fetchRaws;
@@ -153,16 +153,16 @@ namespace ElleLix.Historian.OData.V1
 
                 Request.Properties.Add("LicenseViolation", summaryValues.LicenseViolation);
 
-                var systemValues = summaryValues.Select(Summary.FromModel);
+                var summaries = summaryValues.Select(Summary.FromModel);
                 Summary[] fetchRaws;
                 //If raw is present in $expand then fetch the values for raw and construct during response
                 if (string.IsNullOrEmpty(queryExpand))
                 {
-                    fetchRaws = systemValues.ToArray();
+                    fetchRaws = summaries.ToArray();
                 }
                 else
                 {
-                    fetchRaws = (await this.ExpandRawFromSummary(systemValues, queryExpand, opts)).ToArray();
+                    fetchRaws = (await this.ExpandRawFromSummary(summaries, queryExpand, opts)).ToArray();
                 }
 
                 return fetchRaws;
@@ -318,8 +318,8 @@ namespace ElleLix.Historian.OData.V1
                 if (!string.IsNullOrWhiteSpace(dataQueryParameter.Select))
                 {
                     var odatacontext = new ODataQueryContext(Request.ODataProperties().Model, typeof(Summary));
-                    var query1 = new SelectExpandQueryOption(dataQueryParameter.Select, string.Empty, odatacontext);
-                    Request.ODataProperties().SelectExpandClause = query1.SelectExpandClause;
+                    var selectExpandOption = new SelectExpandQueryOption(dataQueryParameter.Select, string.Empty, odatacontext);
+                    Request.ODataProperties().SelectExpandClause = selectExpandOption.SelectExpandClause;
                     Request.Properties.Add("select", dataQueryParameter.Select);
                 }
 

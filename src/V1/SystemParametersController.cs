@@ -18,8 +18,8 @@ namespace ElleLix.Historian.OData.V1
     {
         public static void ConfigureEntity(ODataModelBuilder modelBuilder)
         {
-            var alarms = modelBuilder.EntitySet<SystemParameter>("SystemParameters");
-            var map = alarms.EntityType;
+            var systemParameters = modelBuilder.EntitySet<SystemParameter>("SystemParameters");
+            var map = systemParameters.EntityType;
             map.HasKey(systemParameter => systemParameter.Name);
         }
 

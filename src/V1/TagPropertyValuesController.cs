@@ -18,14 +18,14 @@ namespace ElleLix.Historian.OData.V1
     {
         public static void ConfigureEntity(ODataModelBuilder modelBuilder)
         {
-            var tags = modelBuilder.EntitySet<TagPropertyValue>("TagPropertyValues");
-            var entity = tags.EntityType;
+            var tagPropertyValues = modelBuilder.EntitySet<TagPropertyValue>("TagPropertyValues");
+            var entity = tagPropertyValues.EntityType;
             entity.HasKey(tagPropertyValue => tagPropertyValue.Name);
             entity.HasKey(tagPropertyValue => tagPropertyValue.Value);
             entity.HasMany(tagProperyValue => tagProperyValue.Tags);
 
 			var navigationPropertyPropertyNames = new string[] { "Tags" };
-			BuildCompositeNavigationLink(tags, "Name", "Source", "Value", navigationPropertyPropertyNames);
+			BuildCompositeNavigationLink(tagPropertyValues, "Name", "Source", "Value", navigationPropertyPropertyNames);
         }
 
         #region API Methods
@@ -179,35 +179,35 @@ namespace ElleLix.Historian.OData.V1
         #region Helper Methods
         public async Task<IHttpActionResult> GetName([FromODataUri] string key)
         {
-            var tagGroupRepository = await RepositoryFactory.GetDataSourceRepositoryAsync(User);
-            if (tagGroupRepository == null)
+            var dataSourceRepository = await RepositoryFactory.GetDataSourceRepositoryAsync(User);
+            if (dataSourceRepository == null)
                 throw new HttpResponseException(HttpStatusCode.BadRequest);
 
-            var tagGroup = await tagGroupRepository.GetDataSourceByNameAsync(key);
-            if (tagGroup == null)
+            var dataSource = await dataSourceRepository.GetDataSourceByNameAsync(key);
+            if (dataSource == null)
             {
                 throw new HttpResponseException(HttpStatusCode.NoContent);
             }
             else
             {
-                return Ok(tagGroup.DataSourceName);
+                return Ok(dataSource.DataSourceName);
             }
         }
 
         public async Task<IHttpActionResult> GetValue([FromODataUri] string key)
         {
-            var tagGroupRepository = await RepositoryFactory.GetDataSourceRepositoryAsync(User);
-            if (tagGroupRepository == null)
+            var dataSourceRepository = await RepositoryFactory.GetDataSourceRepositoryAsync(User);
+            if (dataSourceRepository == null)
                 throw new HttpResponseException(HttpStatusCode.BadRequest);
 
-            var tagGroup = await tagGroupRepository.GetDataSourceByNameAsync(key);
-            if (tagGroup == null)
+            var dataSource = await dataSourceRepository.GetDataSourceByNameAsync(key);
+            if (dataSource == null)
             {
                 return NotFound();
             }
             else
             {
-                return Ok(tagGroup.DataSourceName);
+                return Ok(dataSource.DataSourceName);
             }
         }
 

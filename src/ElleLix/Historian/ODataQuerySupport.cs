@@ -291,11 +291,11 @@ namespace ElleLix.Historian.Extensions
             ODataSerializerContext writeContext, 
             IEdmCollectionTypeReference feedType)
         {
-            int nextLink = PageSize;
+            int pageSize = PageSize;
             var elementTypeName = feedType.ElementType().Definition.ToString();
             if (elementTypeName == TAGSUGGEST || elementTypeName == TAGSEARCH)
             {
-                nextLink = 101;
+                pageSize = 101;
             }
 
             if ((elementTypeName == PROCESSVALUE ||
@@ -304,16 +304,16 @@ namespace ElleLix.Historian.Extensions
                 uriBuilder.Query.Contains("SkipToken".ToLower()))
             {
                 this.SetSelectQueryParameter(uriBuilder, writeContext);
-                return this.SetTopQueryParameter(uriBuilder, writeContext, nextLink);
+                return this.SetTopQueryParameter(uriBuilder, writeContext, pageSize);
             }
 
-            if (this.count == 0 || this.count < nextLink)
+            if (this.count == 0 || this.count < pageSize)
             {
                 return null;
             }
 
             this.SetSelectQueryParameter(uriBuilder, writeContext);
-            return this.SetTopQueryParameter(uriBuilder, writeContext, nextLink);
+            return this.SetTopQueryParameter(uriBuilder, writeContext, pageSize);
         }
 
         private void SetSelectQueryParameter(UriBuilder uriBuilder, ODataSerializerContext writeContext)
