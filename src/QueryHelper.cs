@@ -195,7 +195,7 @@ namespace ElleLix.Historian.OData
             }
             else
             {
-                return 5000;
+                return CommonUtil.DefaultPageSize;
             }
         }
 
@@ -281,7 +281,7 @@ namespace ElleLix.Historian.OData
 
             var queryargs = new ProcessValueQueryArgs();
             queryargs.ProcessValueOrder = HistorianPVOrder.Ascending;
-            uint top = 5000;
+            uint top = CommonUtil.DefaultPageSize;
             string filterstring = string.Empty;
             string selectstring = string.Empty;
 
@@ -361,7 +361,7 @@ namespace ElleLix.Historian.OData
                 ProcessTop(message, queryargs, queryOptions);
             }
 
-            if (isSqlTop && queryargs.ProcessValueCount >= 5000)
+            if (isSqlTop && queryargs.ProcessValueCount >= CommonUtil.DefaultPageSize)
             {
                 // Download all data.
                 var uri = new UriBuilder(request.RequestUri) { Query = request.RequestUri.Query + "&$top=" };
@@ -371,7 +371,7 @@ namespace ElleLix.Historian.OData
                 // Need to unescape Uri to remove %20 char from query param.
                 uri.Query = Uri.UnescapeDataString(extendQueryString.ToString());
                 request.RequestUri = uri.Uri;
-                queryargs.ProcessValueCount = 5000;
+                queryargs.ProcessValueCount = CommonUtil.DefaultPageSize;
             }
 
             ProcessOrderBy(queryargs, queryOptions);
@@ -1709,7 +1709,7 @@ namespace ElleLix.Historian.OData
 
                     if (unaryNode.OperatorKind.CompareTo(UnaryOperatorKind.Not) == 0)
                     {
-                        var kind = (unaryNode.Operand as QueryNode).Kind;
+                        var kind = unaryNode.Operand.Kind;
                         switch (kind)
                         {
                             case QueryNodeKind.BinaryOperator:

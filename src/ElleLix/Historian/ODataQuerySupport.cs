@@ -522,7 +522,7 @@ namespace ElleLix.Historian.Extensions
             }
             else
             {
-                offsetCount += 5000;
+                offsetCount += PageSize;
             }
 
             if (queries.AllKeys.Contains("$skip"))
