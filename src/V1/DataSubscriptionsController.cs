@@ -119,8 +119,7 @@ namespace ElleLix.Historian.OData.V1
 					return NotFound();
 				}
 
-				var dataSubscriptionResult = DataSubscription.FromModel(tenant, dataSubscription);
-				return Ok(dataSubscriptionResult);
+				return Ok(DataSubscription.FromModel(tenant, dataSubscription));
 			}
 			catch (Exception ex)
 			{

@@ -118,9 +118,7 @@ namespace ElleLix.Historian.OData.V1
                     return new ProcessValue[] { };
                 }
                 query.QueryTimeout = 0; /* HIP-7156: No timeout from QA */
-                var processValuesTask = processValueRepository.GetValues(lookupRequestCancellationTokenSource.Token, query, parsedSkipToken);
-
-                var processValues = await processValuesTask;
+                var processValues = await processValueRepository.GetValues(lookupRequestCancellationTokenSource.Token, query, parsedSkipToken);
 
                 // Cast to data values
                 var dataValues = processValues.Select(v => ProcessValue.FromModel(v, query));
@@ -188,9 +186,7 @@ namespace ElleLix.Historian.OData.V1
                     return new ProcessValue[] { };
                 }
                 query.QueryTimeout = 0; /* HIP-7156: No timeout from QA */
-                var processValuesTask = processValueRepository.GetValues(lookupRequestCancellationTokenSource.Token, query, null);
-
-                var processValues = await processValuesTask;
+                var processValues = await processValueRepository.GetValues(lookupRequestCancellationTokenSource.Token, query, null);
 
                 if (processValues == null)
                 {

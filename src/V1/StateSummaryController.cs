@@ -527,8 +527,7 @@ namespace ElleLix.Historian.OData.V1
             var result = await Get(key, opts);
             if (!result.Any())
                 return NotFound();
-            var firstResult = result.First().FQN;
-            return Ok(firstResult);
+            return Ok(result.First().FQN);
 
         }
 
@@ -538,8 +537,7 @@ namespace ElleLix.Historian.OData.V1
             var result = await GetRaw(key, opts);
             if (!result.Any())
                 return NotFound();
-            var firstResult = result.First().FQN;
-            return Ok(firstResult);
+            return Ok(result.First().FQN);
         }
 
         public async Task<IHttpActionResult> GetProcessValueDateTime([FromODataUri] string key)
@@ -548,8 +546,7 @@ namespace ElleLix.Historian.OData.V1
             var result = await GetRaw(key, opts);
             if (!result.Any())
                 return NotFound();
-            var firstResult = result.First().DateTime;
-            return Ok(firstResult);
+            return Ok(result.First().DateTime);
         }
 
         public async Task<IHttpActionResult> GetProcessValueOpcQuality([FromODataUri] string key)
@@ -558,8 +555,7 @@ namespace ElleLix.Historian.OData.V1
             var result = await GetRaw(key, opts);
             if (!result.Any())
                 return NotFound();
-            var firstResult = result.First().OpcQuality;
-            return Ok(firstResult);
+            return Ok(result.First().OpcQuality);
         }
 
         public async Task<IHttpActionResult> GetProcessValueText([FromODataUri] string key)
@@ -568,8 +564,7 @@ namespace ElleLix.Historian.OData.V1
             var result = await GetRaw(key, opts);
             if (!result.Any())
                 return NotFound();
-            var firstResult = result.First().Text;
-            return Ok(firstResult);
+            return Ok(result.First().Text);
         }
 
         public async Task<IHttpActionResult> GetProcessValueValue([FromODataUri] string key)
@@ -578,8 +573,7 @@ namespace ElleLix.Historian.OData.V1
             var result = await GetRaw(key, opts);
             if (!result.Any())
                 return NotFound();
-            var firstResult = result.First().Value;
-            return Ok(firstResult);
+            return Ok(result.First().Value);
         }
 
         #region Private Helper methods

@@ -419,7 +419,7 @@ namespace ElleLix.Historian.OData.V1
                 }
             }
 
-            var summaryResult = result.Select(summary => new Summary()
+            return result.Select(summary => new Summary()
             {
                 FQN = summary.FQN,
                 Raw = dictRaw.ContainsKey(summary.FQN) == true ? dictRaw[summary.FQN] : new List<ProcessValue>(),
@@ -431,8 +431,6 @@ namespace ElleLix.Historian.OData.V1
                 Split = summary.Split,
                 Contained = summary.Contained
             });
-
-            return summaryResult;
         }
 
         #endregion
