@@ -14,9 +14,9 @@ using Xunit;
 namespace ElleLix.Historian.OData.Tests
 {
     /// <summary>
-    /// One test a job of the back end, through the program's own configuration and the server stand-ins.
+    /// One test for each resource and request of the service, through the program's own configuration and the server stand-ins.
     /// </summary>
-    public class JobTests
+    public class ServiceTests
     {
         private const string Range = " and DateTime ge datetimeoffset'2020-03-28T00:00:00Z' and DateTime le datetimeoffset'2020-03-28T01:00:00Z'";
 
